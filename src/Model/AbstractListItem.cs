@@ -1,0 +1,13 @@
+namespace PeltaRo.Model;
+
+using System.Xml.Serialization;
+
+/// <summary>
+/// List item whose name is written as the XML attribute "name"; the new property hides the base
+/// Name.
+/// </summary>
+public abstract class AbstractListItem : AbstractItem
+{
+    [XmlAttribute(AttributeName = "name")]
+    public new string Name { get; set; } = string.Empty;
+}

@@ -1,0 +1,9 @@
+using System.Xml.Serialization;
+
+namespace PeltaRo.Model;
+
+public class VirtualRoutineReference
+{
+    [XmlAttribute(AttributeName = "reference_id")]
+    public string ReferenceId { get; set; }
+}

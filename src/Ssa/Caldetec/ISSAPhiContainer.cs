@@ -1,0 +1,11 @@
+using Microsoft.CodeAnalysis.FlowAnalysis;
+
+namespace PeltaRo.Ssa.Caldetec;
+
+internal interface ISSAPhiContainer
+{
+    /// <summary>
+    /// Phi functions attached to this container.
+    /// </summary>
+    List<PhiFunction> PhiFunctions { get; }
+}
