@@ -16,5 +16,5 @@ public interface IOperationActionProvider
     /// <summary>
     /// Returns each matching operation paired with the initial IOperation it came from.
     /// </summary>
-    List<(Operation, IOperation)> GetKindWithInitialOperation(PeltaRo.Visitors.Operations.Analysis.IOperationDataCollector.PreVisitKind target);
+    List<(Operation Tracker, IOperation Initial)> GetKindWithInitialOperation(PeltaRo.Visitors.Operations.Analysis.IOperationDataCollector.PreVisitKind target);
 }

@@ -19,7 +19,7 @@ public static class Program
 
         var gu = new GlobalizationUpdater();
         // Settings are loaded before the output directory is read for the builder.
-        SettingsGetter.Initialize(args, false);
+        SettingsGetter.Initialize(args[1..], false);
         var stopwatch = Stopwatch.StartNew();
         try
         {

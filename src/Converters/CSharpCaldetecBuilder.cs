@@ -499,8 +499,7 @@ public class CSharpCaldetecBuilder : CSharpSyntaxWalker, ICaldetecBuilder
         SubRoutinesSetupTool subRoutinesTool = new(cfg, symbol, methodOrAccessor, _model, retargeted);
         subRoutinesTool.SetupSubRoutines();
 
-        CfgVisitor cfgVisitor = new(this._model, cfg);
-        cfgVisitor.Model = _model;
+        CfgVisitor cfgVisitor = new(this._model, cfg) { Model = _model };
         cfgVisitor.Visit();
 
         return cfgVisitor.Operations;

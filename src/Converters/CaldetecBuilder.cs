@@ -10,6 +10,7 @@ using PeltaRo.Utils;
 using PeltaRo.Utils.Xml;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Operations;
+using File = PeltaRo.Model.File;
 
 namespace PeltaRo.Converters;
 
@@ -177,7 +178,7 @@ public class CaldetecBuilder
     public static Formal? GetFormal(string name) =>
         CurrentRoutine?.GetFormal(name);
 
-    public static Variable? GetVariable(string name, VariableKind kind) => 
+    public static Variable? GetVariable(string name, VariableKind kind = NOT_TEMP) => 
         kind is TEMP ? CurrentRoutine?.GetTempVariable(name) : CurrentRoutine?.GetNonTempVariable(name);
     
     public static Variable? GetTempVariable(string name) =>

@@ -1,7 +1,4 @@
-using PeltaRo.Analyzers.CaldetecCreator;
-using PeltaRo.Analyzers.ProjectBuilder;
 using PeltaRo.Converters;
-using PeltaRo.Extensions;
 using PeltaRo.Logging;
 using PeltaRo.Model;
 using PeltaRo.Ssa.Assignements;
@@ -12,6 +9,7 @@ using PeltaRo.Visitors.Inners;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.FlowAnalysis;
 using Microsoft.CodeAnalysis.Operations;
+using OperationKind = Microsoft.CodeAnalysis.OperationKind;
 using PeltaRo.Factories;
 using PeltaRo.Factories.ErrorHelper;
 

@@ -209,7 +209,7 @@ namespace PeltaRo.Factories
                 RoutineName = GetRoutineName(method),
                 Signature = VdbSignatureUtil.GetParametersList(method, false).Replace(';', ','),
                 VdbSignatureText = GetSignature(method),
-                DeclKind = method.IsStatic ? DeclarationKind.Class : DeclarationKind.Instance,
+                DeclKind = method.IsStatic ? DeclarationKind.ClassStatic : DeclarationKind.ClassMember,
                 LangType = LanguageType.DotNet
             };
             

@@ -365,7 +365,7 @@ namespace PeltaRo.Factories
             var reference = FlowCaptureReferenceSolver.Resolve(operation);
             // A single resolved operation is modelled directly; for one-to-many the last
             // significant operation wins, and anything unresolved becomes a FullMerge.
-            if (reference.Status == IReferenceSolver.ReferenceResolutionStatus.Ok && reference.Operation != null)
+            if (reference.Status == IReferenceSolver.ReferenceResolutionStatus.OneToOne && reference.Operation != null)
             {
                 return CreateOrInferOperation(reference.Operation, collector);
             }
@@ -729,7 +729,7 @@ namespace PeltaRo.Factories
                 // The store receives two arguments in order: first the object (this or the closure
                 // variable), then the parameter's own variable as the value stored.
                 var variable = CaldetecBuilder.GetVariableOrFormal(param.Name, VariableKind.NonTemp);
-                argOp.AddArgument(ArgumentFactory.CreateArgumentForVariableFormalOrField(variable, isTracable: true));
+                argOp.AddArgument(ArgumentFactory.CreateArgumentForVariableFormalOrField(variable, addArgReference: true));
                 return argOp;
             }
             // Parameters without parameter syntax, such as those only in metadata, produce null,
@@ -744,7 +744,7 @@ namespace PeltaRo.Factories
             var thisFormal = CaldetecBuilder.GetFormal("this_formal_id_for_routine");
             if (thisFormal != null)
             {
-                operation.AddArgument(ArgumentFactory.CreateArgument(thisFormal, isTracable: true));
+                operation.AddArgument(ArgumentFactory.CreateArgument(thisFormal, addArgReference: true));
             }
             return thisFormal;
         }

@@ -3,7 +3,6 @@ using PeltaRo.Model;
 using PeltaRo.Utils;
 using PeltaRo.Visitors.Inners;
 using PeltaRo.Visitors.Registries;
-using PeltaRo.Visitors.Templates;
 using Microsoft.CodeAnalysis;
 using System;
 using System.Collections.Generic;
@@ -116,7 +115,7 @@ namespace PeltaRo.Factories
                 RoutineName = VdbSignatureUtil.GetRoutineName(method),//routineName
                 Signature = VdbSignatureUtil.GetParametersList(method, false).Replace(';', ','),//signature
                 VdbSignatureText = VdbSignatureUtil.GetSignature(method, true),//vdbsigtext
-                DeclKind = method.IsStatic || method.MethodKind.Equals(MethodKind.LocalFunction) ? DeclarationKind.Static : DeclarationKind.Instance,
+                DeclKind = method.IsStatic || method.MethodKind.Equals(MethodKind.LocalFunction) ? DeclarationKind.ClassStatic : DeclarationKind.ClassMember,
                 LangType = LanguageType.DotNet
             };
 

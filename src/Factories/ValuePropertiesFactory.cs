@@ -41,7 +41,7 @@ public static class ValuePropertiesFactory {
     /// </summary>
     public static ValueProperties CreateNumericValueProperties(int entryId, int value = 0, bool isArgument = false) {
         return new() {
-            EntryKind = isArgument ? ValueEntryKind.Argument : ValueEntryKind.Return,
+            EntryKind = isArgument ? ValueEntryKind.Argument : ValueEntryKind.VariableFormalOrField,
             ValueEntryId = entryId,
             PropertiesKind = ValuePropertiesKind.Integer,
             MemoryKind = ValuePropertiesMemoryKind.Undefined,
@@ -68,7 +68,7 @@ public static class ValuePropertiesFactory {
     /// </summary>
     public static ValueProperties CreateBooleanValueProperties(int entryId, bool isArgument = false) {
         return new() {
-            EntryKind = isArgument ? ValueEntryKind.Argument : ValueEntryKind.Return,
+            EntryKind = isArgument ? ValueEntryKind.Argument : ValueEntryKind.VariableFormalOrField,
             ValueEntryId = entryId,
             PropertiesKind = ValuePropertiesKind.Integer,
             MemoryKind = ValuePropertiesMemoryKind.Undefined,
@@ -127,7 +127,7 @@ public static class ValuePropertiesFactory {
     /// </summary>
     public static ValueProperties CreateComplexValueProperties(int entryId, bool isArgument = false) {
         return new() {
-            EntryKind = isArgument ? ValueEntryKind.Argument : ValueEntryKind.Return,
+            EntryKind = isArgument ? ValueEntryKind.Argument : ValueEntryKind.VariableFormalOrField,
             ValueEntryId = entryId,
             PropertiesKind = ValuePropertiesKind.Block,
             MemoryKind = ValuePropertiesMemoryKind.High,

@@ -1,11 +1,12 @@
 using System;
 using PeltaRo.Converters;
 using PeltaRo.Logging;
-using PeltaRo.Logging.Resources;
+using RM = PeltaRo.Translation.Resource;
 using PeltaRo.Model;
 using PeltaRo.Utils;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Operations;
+using OperationKind = Microsoft.CodeAnalysis.OperationKind;
 
 namespace PeltaRo.Factories;
 
@@ -131,9 +132,9 @@ public static class VariableFactory
     {
         Variable? v;
         // An existing record is reused unless the caller asked for both a temp and a new temp.
-        // Lookup uses VariableKind.Temp for temps and VariableKind.Field for everything else,
+        // Lookup uses VariableKind.Temp for temps and VariableKind.NonTemp for everything else,
         // including locals and parameters.
-        if (( !isTemp || !createNewTemp) && (v = CaldetecBuilder.GetVariable(variableName, isTemp ? VariableKind.Temp : VariableKind.Field)) != null)
+        if (( !isTemp || !createNewTemp) && (v = CaldetecBuilder.GetVariable(variableName, isTemp ? VariableKind.Temp : VariableKind.NonTemp)) != null)
         {
             // if the variable was already created and we don't want to create a new one, we can just return it
             // (else, we even have to create a new one)

@@ -9,6 +9,7 @@ using PeltaRo.Loaders.Sln;
 
 using static PeltaRo.Loaders.Sln.MSSlnBuilderTool;
 using static PeltaRo.Loaders.Sln.SlnDependencies;
+using LanguageVersion = Microsoft.CodeAnalysis.CSharp.LanguageVersion;
 
 namespace PeltaRo.Loaders;
 

@@ -169,7 +169,7 @@ public class SourceCodeLoader : ILoader
 
             syntaxTrees = [
                 implicit_usings,
-                .. LoadSourceCode(sourceFiles, (sourceCode, options, filePath) => CSharpSyntaxTree.ParseText(sourceCode, parseOptions, filePath))
+                .. LoadSourceCode<CSharpParseOptions>(sourceFiles, (sourceCode, options, filePath) => CSharpSyntaxTree.ParseText(sourceCode, parseOptions, filePath))
             ];
         }
         else
@@ -178,7 +178,7 @@ public class SourceCodeLoader : ILoader
 
             // The prefix is concatenated, not parsed as its own tree, so each file carries its own
             // copy.
-            syntaxTrees = LoadSourceCode(sourceFiles, (sourceCode, options, filePath) =>
+            syntaxTrees = LoadSourceCode<CSharpParseOptions>(sourceFiles, (sourceCode, options, filePath) =>
                 CSharpSyntaxTree.ParseText(frameworkInjectedUsingPrefix + sourceCode, parseOptions, filePath));
         }
 

@@ -10,7 +10,7 @@ public class Message
     private readonly ITextTranslator _translator = MessageProvider.GetInstance();
     private string? _messageId;
 
-    public Message(Severity severity, string? messageId, string[]? parameters = null)
+    public Message(Severity severity, string? messageId, params string[]? parameters)
     {
         Severity = severity;
         _messageId = messageId;

@@ -19,7 +19,7 @@ public class AbstractItem
     public int Id { get; set; } = _counter;
 }
 
-public class AbstractListItem : AbstractItem
+public partial class AbstractListItem : AbstractItem
 {
     [XmlAttribute(AttributeName = "index")]
     public int Index { get; set; } = -1;

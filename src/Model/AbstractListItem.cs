@@ -6,7 +6,7 @@ using System.Xml.Serialization;
 /// List item whose name is written as the XML attribute "name"; the new property hides the base
 /// Name.
 /// </summary>
-public abstract class AbstractListItem : AbstractItem
+public abstract partial class AbstractListItem : AbstractItem
 {
     [XmlAttribute(AttributeName = "name")]
     public new string Name { get; set; } = string.Empty;

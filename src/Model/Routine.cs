@@ -334,7 +334,7 @@ public class Routine : AbstractItem
     public IVariableFormalOrField GetVariableOrFormal(string name, VariableKind kind = VariableKind.NonTemp)
     {
         var variable = GetVariable(name, kind);
-        return variable ?? GetFormal(name);
+        return (IVariableFormalOrField?)variable ?? GetFormal(name);
     }
         
     public Variable GetVariable(string name, VariableKind kind)

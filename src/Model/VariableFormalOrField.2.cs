@@ -11,7 +11,7 @@ namespace PeltaRo.Model;
 /// Shared base for variables, formals and fields. Equality and hash use the name and the Roslyn
 /// symbol, not the Id.
 /// </summary>
-public abstract class VariableFormalOrField : AbstractListItem, IVariableFormalOrField
+public abstract partial class VariableFormalOrField : AbstractListItem, IVariableFormalOrField
 {
     private readonly ISymbol _symbol;
 

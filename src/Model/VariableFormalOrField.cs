@@ -6,7 +6,7 @@ using System.Xml.Serialization;
 /// <summary>
 /// Common serialized attributes of formals and fields.
 /// </summary>
-public abstract class VariableFormalOrField : AbstractListItem
+public abstract partial class VariableFormalOrField : AbstractListItem
 {
     [XmlAttribute(AttributeName = "address_is_taken")]
     public bool AddressIsTaken { get; set; }
@@ -43,19 +43,10 @@ public abstract class VariableFormalOrField : AbstractListItem
     public int LineNumber { get; set; }
 
     /// <summary>
-    /// Nullable int so an unknown size can be left unset.
+    /// 0 while the size is unknown.
     /// </summary>
     [XmlAttribute(AttributeName = "size_in_bits")]
-    public int? SizeInBits { get; set; }
+    public int SizeInBits { get; set; }
 
-
-    [XmlArray(ElementName = "Arguments")]
-    public List<Argument>? Arguments { get; set; }
-
-    /// <summary>
-    /// Null by default, so no element is written; Field falls back to this value.
-    /// </summary>
-    [XmlElement(Type = typeof(ValueProperties))]
-    public ValueProperties? InitialValueProperties { get; set; } = null;
 
 }

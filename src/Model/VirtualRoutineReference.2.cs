@@ -2,7 +2,7 @@ using System.Xml.Serialization;
 
 namespace PeltaRo.Model;
 
-public class VirtualRoutineReference
+public partial class VirtualRoutineReference
 {
     [XmlAttribute(AttributeName = "reference_id")]
     public string ReferenceId { get; set; }

@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 /// <summary>
 /// Possible runtime target of a virtual call.
 /// </summary>
-public class VirtualRoutineReference : AbstractItem
+public partial class VirtualRoutineReference : AbstractItem
 {
     [XmlAttribute(AttributeName = "dynamic_type_name")]
     public string DynamicTypeName { get; set; } = string.Empty;

@@ -5,6 +5,7 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.VisualBasic;
 using System.Xml.Serialization;
+using File = System.IO.File;
 
 namespace PeltaRo.Utils;
 

@@ -28,12 +28,13 @@ internal readonly struct FlowResolutionContext
     public Func<IOperation, bool> Predicate { get; }
 
     /// <summary>
-    /// Passes its arguments straight to the constructor, so the same null checks apply.
+    /// Passes its arguments straight to the constructor, so the same null checks apply; without a
+    /// predicate the default significant-operation predicate is used.
     /// </summary>
     public static FlowResolutionContext CreateDefault(
         Ssa.Assignements.IFlowReferenceSolver solver,
-        Func<IOperation, bool> predicate) =>
-        new(solver, predicate);
+        Func<IOperation, bool>? predicate = null) =>
+        new(solver, predicate ?? OperationUtil.FlowReferenceUtil.DefaultSignificantOperationPredicate);
 }
 
 public sealed class PropertiesUtil

@@ -4,6 +4,7 @@ using PeltaRo.Logging;
 using PeltaRo.Model;
 using PeltaRo.Ssa.Assignements;
 using PeltaRo.Ssa.Caldetec;
+using PeltaRo.Visitors.Operations.Analysis;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.FlowAnalysis;
 using Microsoft.CodeAnalysis.Operations;
@@ -152,7 +153,7 @@ namespace PeltaRo.Utils
                 switch (operation.ArrayReference)
                 {
                     // Field and property references are member references, so this arm catches
-                    // them and the two arms below it are never reached.
+                    // them.
                     case IMemberReferenceOperation memberRef:
                         return memberRef.Instance?.Syntax.ToString();
 
@@ -161,12 +162,6 @@ namespace PeltaRo.Utils
                         var significant = FlowReferenceUtil.FilterSignificantOperations(resolutionResult.ToSingleList(), context.Predicate);
                         if (significant.Count > 0) return significant.Last().Syntax.ToString();
                         break;
-
-                    case IFieldReferenceOperation field:
-                        return field.Instance?.Syntax.ToString();
-
-                    case IPropertyReferenceOperation property:
-                        return property.Instance?.Syntax.ToString();
 
                     case IArrayElementReferenceOperation nestedArrayRef:
                         // Drill down for multidimensional/jagged access
@@ -219,7 +214,7 @@ namespace PeltaRo.Utils
             {
                 var flowResolutionResult = context.Solver.GetAllFiltered(flowCaptRef, context.Predicate);
                 if (flowResolutionResult.Count == 0)
-                    LogManager.Instance.Log(new Message(Severity.Warn, "Unresolved_Reference_For", new[] { $"{nameof(OperationFactory)} {operationName} {expectedTarget?.Syntax?.ToString() ?? "null"}" }));
+                    LogManager.Instance.Log(new Message(Severity.Warning, "Unresolved_Reference_For", new[] { $"{nameof(OperationFactory)} {operationName} {expectedTarget?.Syntax?.ToString() ?? "null"}" }));
                 else
                 {
                     if (flowResolutionResult.Count > 1)
@@ -544,7 +539,7 @@ namespace PeltaRo.Utils
             {
                 if (operation == null) return;
 
-                var hasVaArgs = hasVaArgs(operation);
+                var hasVarArgs = hasVaArgs(operation);
 
                 //If the method has _Variable Quantity of Arguments_ then only Roslyn Detected Arguments shall be kept no more no less
                 if (hasAlreadyArgumentsQuantity(operation)) return;
@@ -562,7 +557,7 @@ namespace PeltaRo.Utils
                 }
                 else if (delta > 0 && operation.Arguments != null) //Roslyn gave more arguments than expected, remove the expected number of trailing unknown arguments (-1)
                 {
-                    if (hasVaArgs)
+                    if (hasVarArgs)
                     {
                         return;
                     }

@@ -2,7 +2,7 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Operations;
 
 namespace PeltaRo.Utils;
-internal class ScopeUtil
+internal static class ScopeUtil
 {
     internal static class Targets
     {
@@ -18,7 +18,7 @@ internal class ScopeUtil
     /// The walk starts at the parent, so the operation itself is never tested against the
     /// predicate.
     /// </summary>
-    public static bool hasMatchingParent(IOperation operation, Func<IOperation, bool> predicate)
+    public static bool hasMatchingParent(this IOperation operation, Func<IOperation, bool> predicate)
     {
         for (IOperation parent = operation.Parent; parent != null; parent = parent.Parent)
         {

@@ -3,7 +3,7 @@ using Microsoft.CodeAnalysis.Text;
 
 namespace PeltaRo.Utils;
 
-public class SpanUtil
+public static class SpanUtil
 {
     /// <summary>
     /// Find the span closest to the target span from a list of spans
@@ -53,7 +53,7 @@ public class SpanUtil
     }
 
 
-    public static TextSpan GetSpan(IOperation operation)
+    public static TextSpan GetSpan(this IOperation operation)
     {
         return operation.Syntax.Span;
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using PeltaRo.Roslyn.TypeInference;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Operations;
 

@@ -17,6 +17,7 @@ using PeltaRo.Visitors.Inners;
 using PeltaRo.Visitors.Registries;
 using PeltaRo.Visitors.Tie;
 using PeltaRo.Logging;
+using PeltaRo.Visitors.Operations.Analysis;
 
 namespace PeltaRo.Visitors
 {

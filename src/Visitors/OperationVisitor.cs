@@ -22,7 +22,7 @@ using System.Linq;
 using System.Reflection;
 using static PeltaRo.Utils.TypeUtil;
 using static PeltaRo.Utils.TypeUtil.Tie;
-using static PeltaRo.Visitors.Return.IReturnOperationCriteria;
+using Routine = PeltaRo.Model.Routine;
 using OperationKind = PeltaRo.Model.OperationKind;
 
 namespace PeltaRo.Visitors;
@@ -1354,7 +1354,7 @@ public class OperationVisitor : OperationWalker
         {
             if (AChild is IConversionOperation childConversionOperation)
             {
-                var found = OperationUtil.TypeExtraction.FindFirstChildOperation<IParameterReferenceOperation>(childConversionOperation);
+                IOperation? found = OperationUtil.TypeExtraction.FindFirstChildOperation<IParameterReferenceOperation>(childConversionOperation);
                 found ??= OperationUtil.TypeExtraction.FindFirstChildOperation<ILiteralOperation>(childConversionOperation);
                 found ??= OperationUtil.TypeExtraction.FindFirstChildOperation<ILocalReferenceOperation>(childConversionOperation);
                 found ??= OperationUtil.TypeExtraction.FindFirstChildOperation<IFieldReferenceOperation>(childConversionOperation);
@@ -1374,7 +1374,7 @@ public class OperationVisitor : OperationWalker
         {
             if(AChild is IInterpolationOperation interpolationOperation)
             {
-                var localReference = OperationUtil.TypeExtraction.FindFirstChildOperation<ILocalReferenceOperation>(interpolationOperation);
+                IOperation? localReference = OperationUtil.TypeExtraction.FindFirstChildOperation<ILocalReferenceOperation>(interpolationOperation);
                 var parameterReference = OperationUtil.TypeExtraction.FindFirstChildOperation<IParameterReferenceOperation>(interpolationOperation);
                 var fieldReference = OperationUtil.TypeExtraction.FindFirstChildOperation<IFieldReferenceOperation>(interpolationOperation);
                 var literalReference = OperationUtil.TypeExtraction.FindFirstChildOperation<ILiteralOperation>(interpolationOperation);
@@ -1410,7 +1410,7 @@ public class OperationVisitor : OperationWalker
 
                 // When several kinds are present, a local is preferred, then a parameter, a field,
                 // and a literal.
-                localReference ??= parameterReference ?? fieldReference ?? literalReference;
+                localReference ??= (IOperation?)parameterReference ?? (IOperation?)fieldReference ?? literalReference;
                 
                 if (localReference == null)
                 {
@@ -1883,14 +1883,14 @@ public class OperationVisitor : OperationWalker
             var target = operation.Target;
             if (target is IFlowCaptureReferenceOperation flowTargetPropertyAssignment)
             {
-                target = OperationUtil.FlowReferenceUtil.FilterFlowCaptureReference(flowTargetPropertyAssignment, flowTargetPropertyAssignment, FlowResolutionContext.CreateDefault(FlowReferenceSolver), caller: "HandleLeftHandSideSimpleAssignment").Item2;
+                target = OperationUtil.FlowReferenceUtil.FilterFlowCaptureReference(flowTargetPropertyAssignment, flowTargetPropertyAssignment, FlowResolutionContext.CreateDefault(FlowReferenceSolver), operationName: "HandleLeftHandSideSimpleAssignment").Item2;
             }
             if (target is IArrayElementReferenceOperation arrayRef)
             {
                 target = arrayRef.ArrayReference;
                 if (target is IFlowCaptureReferenceOperation flowCaptureReferenceOperation)
                 {
-                    target = OperationUtil.FlowReferenceUtil.FilterFlowCaptureReference(flowCaptureReferenceOperation, flowCaptureReferenceOperation,FlowResolutionContext.CreateDefault(FlowReferenceSolver), caller:"HandleLeftHandSideSimpleAssignment").Item2;
+                    target = OperationUtil.FlowReferenceUtil.FilterFlowCaptureReference(flowCaptureReferenceOperation, flowCaptureReferenceOperation,FlowResolutionContext.CreateDefault(FlowReferenceSolver), operationName:"HandleLeftHandSideSimpleAssignment").Item2;
                 }
                 propRef = target as IPropertyReferenceOperation;
             }

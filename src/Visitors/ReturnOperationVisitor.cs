@@ -5,6 +5,7 @@ using PeltaRo.Logging;
 using PeltaRo.Model;
 using PeltaRo.Utils;
 using PeltaRo.Visitors.Return;
+using PeltaRo.Visitors.Operations.Analysis;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Operations;
 using System.Linq;

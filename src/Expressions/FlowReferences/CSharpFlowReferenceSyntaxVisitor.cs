@@ -1,4 +1,3 @@
-using PeltaRo.Visitors.Mixin;
 using PeltaRo.Visitors.Walks;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;

@@ -1,4 +1,4 @@
-using ApplicationTaintDiscovery;
+using static PeltaRo.Loaders.Dependencies.ApplicationTaintDiscovery;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using System;

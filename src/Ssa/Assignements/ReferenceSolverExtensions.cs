@@ -1,6 +1,6 @@
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.FlowAnalysis;
-using PeltaRo.Utils.OperationUtil;
+using static PeltaRo.Utils.OperationUtil;
 
 namespace PeltaRo.Ssa.Assignements;
 

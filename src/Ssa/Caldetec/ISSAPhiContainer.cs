@@ -1,4 +1,5 @@
 using Microsoft.CodeAnalysis.FlowAnalysis;
+using PeltaRo.Model;
 
 namespace PeltaRo.Ssa.Caldetec;
 

@@ -5,12 +5,12 @@ using System.Linq;
 
 namespace PeltaRo.SSA.LengauerTarjan
 {
-    internal sealed class CfgNodeUtil
+    internal static class CfgNodeUtil
     {
         /// <summary>
         /// Linear search, so adding n distinct nodes costs O(n²); order of first insertion is kept.
         /// </summary>
-        public static void InsertWithoutDouble(List<CfgNode> lst, CfgNode target)
+        public static void InsertWithoutDouble(this List<CfgNode> lst, CfgNode target)
         {
             if (!lst.Contains(target))
                 lst.Add(target);

@@ -1,4 +1,3 @@
-using PeltaRo.Config;
 using PeltaRo.Model;
 using PeltaRo.SSA.InputGraph;
 using Microsoft.CodeAnalysis.FlowAnalysis;

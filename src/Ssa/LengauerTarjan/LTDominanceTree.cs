@@ -1,7 +1,5 @@
 using PeltaRo.Logging;
 using PeltaRo.Model;
-using PeltaRo.Semantic.CSharp;
-using PeltaRo.Semantic.VisualBasic;
 using PeltaRo.SSA.InputGraph;
 using System;
 using System.Collections.Generic;

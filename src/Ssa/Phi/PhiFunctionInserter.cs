@@ -1,8 +1,6 @@
 using PeltaRo.Model;
-using PeltaRo.SSA.Ast;
 using PeltaRo.Ssa.Assignements;
 using PeltaRo.Ssa.Environment;
-using PeltaRo.Ssa.Errors;
 using PeltaRo.Ssa.Phi;
 using PeltaRo.Ssa.Variables;
 using PeltaRo.SSA.LengauerTarjan;

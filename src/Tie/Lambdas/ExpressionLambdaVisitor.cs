@@ -1,7 +1,6 @@
 using PeltaRo.Expressions.FlowReferences;
 using PeltaRo.Ssa.Assignements;
 using PeltaRo.Utils;
-using PeltaRo.Visitors.Helper;
 using PeltaRo.Visitors.Inners;
 using PeltaRo.Visitors.Tie;
 using Microsoft.CodeAnalysis;
@@ -220,7 +219,7 @@ internal sealed class ExpressionLambdaVisitor : OperationAnalyzeVisitorHelper<IM
         // The resolved operation is visited only when it is not an ancestor of this capture
         // reference. Matching is by syntax node and span. Without this check, following a capture
         // back into an enclosing expression would re-enter the same expression without end.
-        if (uresult is { Status: IReferenceSolver.ReferenceResolutionStatus.Success, Operation: not null }
+        if (uresult is { Status: IReferenceSolver.ReferenceResolutionStatus.OneToOne, Operation: not null }
             && !operation.hasMatchingParent((op) => op.Syntax == uresult.Operation.Syntax  && op.Syntax.Span == uresult.Operation.Syntax.Span))
         {
             Visit(uresult.Operation);

@@ -53,7 +53,7 @@ namespace PeltaRo.Tie.Types
             var result = _solver.Resolve(operation);
             // On resolution failure, or when the capture leads back into one of its own parents,
             // the syntax extractor is used instead.
-            if (result.Status == IReferenceSolver.ReferenceResolutionStatus.Ok
+            if (result.Status == IReferenceSolver.ReferenceResolutionStatus.OneToOne
                 && result.Operation is not null
                 && !ScopeUtil.hasMatchingParent(operation, op => op.Syntax == result.Operation!.Syntax && op.Syntax.Span == result.Operation!.Syntax.Span))
             {

@@ -207,7 +207,7 @@ public static class TieTypeAnalyzer
     /// </summary>
     internal static ISymbol? ExtractReferenceSymbol(IOperation instance)
     {
-        var symbol = instance switch
+        ISymbol? symbol = instance switch
         {
             ILocalReferenceOperation localRef => localRef.Local,
             IFieldReferenceOperation fieldRef => fieldRef.Field,

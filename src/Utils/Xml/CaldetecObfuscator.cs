@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using PeltaRo.Model;
+using File = PeltaRo.Model.File;
 
 namespace PeltaRo.Utils.Xml
 {
@@ -39,7 +40,7 @@ namespace PeltaRo.Utils.Xml
 
             var csc = typeof(CSC);
             AddAttributeOverride(csc, "ClassCount", "S");
-            AddAttributeOverride(csc, "ErrStatus", "aa");
+            AddAttributeOverride(csc, "ErrorStatus", "aa");
             AddAttributeOverride(csc, "FileName", "ac");
             AddAttributeOverride(csc, "IsFinished", "af");
             AddAttributeOverride(csc, "LangType", "bb");

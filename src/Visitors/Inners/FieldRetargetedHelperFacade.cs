@@ -7,7 +7,6 @@ using PeltaRo.Converters;
 using PeltaRo.Logging;
 using PeltaRo.Model;
 using PeltaRo.Ssa.Environment;
-using PeltaRo.Visitors.Core;
 using static PeltaRo.Visitors.Inners.InnerToolFactory;
 
 namespace PeltaRo.Visitors.Inners

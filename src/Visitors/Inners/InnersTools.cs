@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using PeltaRo.Converters;
 using PeltaRo.Logging;
-using PeltaRo.Statics;
 using PeltaRo.Tie.Lambdas;
 using PeltaRo.Visitors.Registries;
 using Microsoft.CodeAnalysis;
@@ -16,7 +15,7 @@ namespace PeltaRo.Visitors.Inners;
 /// <summary>
 ///     Utilities for traversing operation trees and extracting local symbols.
 /// </summary>
-internal sealed class InnersTools
+internal static class InnersTools
 {
     private const string ANONYMOUS_NAME = "anonymous";
 
@@ -56,17 +55,17 @@ internal sealed class InnersTools
     /// <summary>
     ///     Checks if a method symbol is a local function.
     /// </summary>
-    internal static bool IsLocalFunction(IMethodSymbol symbol) => symbol.MethodKind == MethodKind.LocalFunction;
+    internal static bool IsLocalFunction(this IMethodSymbol symbol) => symbol.MethodKind == MethodKind.LocalFunction;
 
     /// <summary>
     ///     Checks if a method symbol is an anonymous function (lambda).
     /// </summary>
-    internal static bool IsAnonymousFunction(IMethodSymbol symbol) => symbol.MethodKind == MethodKind.AnonymousFunction;
+    internal static bool IsAnonymousFunction(this IMethodSymbol symbol) => symbol.MethodKind == MethodKind.AnonymousFunction;
 
     /// <summary>
     ///     Checks if a method symbol has a specific method kind.
     /// </summary>
-    internal static bool IsKind(IMethodSymbol symbol, MethodKind kind) => symbol.MethodKind == kind;
+    internal static bool IsKind(this IMethodSymbol symbol, MethodKind kind) => symbol.MethodKind == kind;
 
     /// <summary>
     ///     Cheap registry check for whether a DelegateInvoke operation can be resolved to a registered lambda.
@@ -90,7 +89,7 @@ internal sealed class InnersTools
     /// <summary>
     ///     Shared method to determine if a local/anonymous function/delegate needs 'this' based on method symbol and context.
     /// </summary>
-    public static bool LocalOrAnonymousFunctionNeedsThis(IMethodSymbol methodSymbol, IInvocationOperation? context)
+    public static bool LocalOrAnonymousFunctionNeedsThis(IMethodSymbol methodSymbol, IInvocationOperation? context = null)
     {
         // For local functions, use the specialized method
         if (IsLocalFunction(methodSymbol)) return LocalFunctionNeedsThisImpl(methodSymbol);
@@ -290,7 +289,7 @@ internal sealed class InnersTools
     /// </summary>
     /// <param name="localFunctionSymbol">The local function method symbol</param>
     /// <returns>A unique string identifier for the local function</returns>
-    public static string GetUniqueLocalFunctionName(IMethodSymbol localFunctionSymbol)
+    public static string GetUniqueLocalFunctionName(this IMethodSymbol localFunctionSymbol)
         => GetUniqueLocalFunctionNameUsingSpan(localFunctionSymbol);
 
     /// <summary>
@@ -299,7 +298,7 @@ internal sealed class InnersTools
     /// </summary>
     /// <param name="anonymousFunctionSymbol">The anonymous function method symbol</param>
     /// <returns>A unique string identifier for the anonymous function</returns>
-    public static string GetUniqueAnonymousFunctionName(IMethodSymbol anonymousFunctionSymbol)
+    public static string GetUniqueAnonymousFunctionName(this IMethodSymbol anonymousFunctionSymbol)
         => GetUniqueLocalFunctionNameUsingSpan(anonymousFunctionSymbol, ANONYMOUS_NAME);
 
     /// <summary>

@@ -14,13 +14,8 @@ namespace PeltaRo.Visitors.Walks
     /// Tracks which syntax nodes of an expression can reach its value, as opposed to nodes used
     /// only as receivers, arguments, conditions or patterns.
     /// </summary>
-    interface IExpressionSyntaxSurfaceVisitorHelper
+    partial interface IExpressionSyntaxSurfaceVisitorHelper
     {
-        bool IsSkipped();
-        bool IsInScope(SyntaxNode node);
-
-        void AddSyntaxInScope(SyntaxNode node);
-
         public IReadOnlyList<SyntaxNode> GetSyntaxInScope();
     }
     #endregion
@@ -322,7 +317,7 @@ namespace PeltaRo.Visitors.Walks
             }
         }
 
-        protected void PushSkipFlag(bool skip)
+        protected void PushSkipFlag(bool skip = true)
         {
             skipStack.Push(skip);
         }

@@ -6,7 +6,7 @@ using Microsoft.CodeAnalysis;
 /// Tracks which syntax nodes a walk has already registered as in scope, so that repeated walks
 /// don't apply their logic twice.
 /// </summary>
-public interface IExpressionSyntaxSurfaceVisitorHelper
+public partial interface IExpressionSyntaxSurfaceVisitorHelper
 {
     /// <summary>
     /// Accessor for whether a syntax node was already visited once

@@ -1,4 +1,3 @@
-using PeltaRo.Adapters.Models;
 using PeltaRo.Logging;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;

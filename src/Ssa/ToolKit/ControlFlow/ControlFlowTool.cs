@@ -5,14 +5,14 @@ using Microsoft.CodeAnalysis.Operations;
 
 namespace PeltaRo.SSA.ToolKit.ControlFlow
 {
-	internal sealed class ControlFlowTool
+	internal static class ControlFlowTool
 	{
-		internal static bool HasDestinationIn(ControlFlowBranch? branch)
+		internal static bool HasDestinationIn(this ControlFlowBranch? branch)
 		{
 			return branch is not null && branch.Destination is not null;
 		}
 
-		internal static bool HasFinallyRegionsIn(ControlFlowBranch? branch)
+		internal static bool HasFinallyRegionsIn(this ControlFlowBranch? branch)
 		{
 			// Null-safe: a missing branch counts as having no finally regions.
 			return branch is not null && branch.FinallyRegions.Count() > 0;

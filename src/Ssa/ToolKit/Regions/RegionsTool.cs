@@ -3,7 +3,7 @@ using PeltaRo.Model;
 
 namespace PeltaRo.SSA.ToolKit.Regions
 {
-	internal sealed class RegionsTool
+	internal static class RegionsTool
 	{
 		/// <summary>
 		/// Matches the wrapper regions that contain try and handler parts, not the parts
@@ -20,7 +20,7 @@ namespace PeltaRo.SSA.ToolKit.Regions
 		/// <summary>
 		/// True when falling through out of this node runs at least one finally block.
 		/// </summary>
-		internal static bool HasFinallyRegionsInFallThrough(CfgNode node)
+		internal static bool HasFinallyRegionsInFallThrough(this CfgNode node)
 		{
 			return HasFinallyRegionsInFallThrough(node.BasicBlock);
 		}

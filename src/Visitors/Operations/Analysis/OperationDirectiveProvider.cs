@@ -18,7 +18,7 @@ namespace PeltaRo.Visitors.Operations.Analysis
             listener = new OperationDataCollector();
             // The inference result is discarded; it runs only so the collector records its
             // pre-visit entries.
-            _ = OperationFactory.InferOperation(currentContext, listener);
+            OperationFactory.InferOperation(currentContext, listener);
             foreach (var operationPrevisit in listener.PreVisitOperations) {
                 // Entries without a property are skipped, so there can be fewer pre-actions than
                 // recorded entries, even when a pre-operation is still reported as required.
@@ -68,7 +68,7 @@ namespace PeltaRo.Visitors.Operations.Analysis
             return this.listener.PreVisitOperations.Any(pair => pair.Item1 == target);
         }
 
-        public List<(Operation operation, IOperation ope)> GetKindWithInitialOperation(IOperationDataCollector.PreVisitKind target)
+        public List<(Operation Tracker, IOperation Initial)> GetKindWithInitialOperation(IOperationDataCollector.PreVisitKind target)
         {
             // Filters by the directive's own kind, pairing each match with the operation it was
             // added for.
