@@ -3,11 +3,12 @@ namespace PeltaRo.Model;
 using System.Xml.Serialization;
 
 /// <summary>
-/// List item whose name is written as the XML attribute "name"; the new property hides the base
-/// Name.
+/// List item with a name. It is not serialized: fields, formals and variables, which hide it,
+/// write their own name attributes, and XmlSerializer refuses a hiding member whose attributes
+/// differ.
 /// </summary>
 public abstract partial class AbstractListItem : AbstractItem
 {
-    [XmlAttribute(AttributeName = "name")]
+    [XmlIgnore]
     public new string Name { get; set; } = string.Empty;
 }
