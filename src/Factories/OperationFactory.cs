@@ -453,7 +453,7 @@ namespace PeltaRo.Factories
                     (invocationOperation is IInvocationOperation invOp && 
                      invOp.TargetMethod.MethodKind == MethodKind.DelegateInvoke);
                 
-                AddVirtualCallReferences(callOpData, registeredRoutine, routine, initialRoutine, routineSignature, isDelegateInvokeAfterResolution, invocationOperation);
+                AddVirtualCallReferences(callOpData, resolvedLambda ?? registeredRoutine, routine, initialRoutine, resolvedLambda?.VdbSignatureText ?? routineSignature, isDelegateInvokeAfterResolution, invocationOperation);
             }
             
             return callOpData;
@@ -501,8 +501,8 @@ namespace PeltaRo.Factories
         private static void AddVirtualCallReferences(CallOperationData callOperationData, Routine registeredRoutine, Routine effectiveRoutine, Routine initialRoutine, string signature, bool isLambda = false, IOperation? invocationOperation = null)
         {
             // For delegate calls, targets found through data flow replace the single reference;
-            // only when data flow yields zero targets does the call fall back to the declared
-            // routine.
+            // only when data flow yields zero targets does the call fall back to the routine
+            // resolved by delegate type, else the declared one.
             if (isLambda)
             {
                 if(invocationOperation is IInvocationOperation invocationOperation1 && ResolveLambdasFromDataFlow(callOperationData, effectiveRoutine, invocationOperation1) > 0)

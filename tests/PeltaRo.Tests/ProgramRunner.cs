@@ -1,5 +1,6 @@
 using System.Xml.Linq;
 using PeltaRo.Converters;
+using PeltaRo.Logging;
 using PeltaRo.Settings;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -27,6 +28,7 @@ internal sealed class ProgramRunner
         // Main's state is static: each run starts from fresh settings and an empty model.
         SettingsGetter.Initialize(args.Skip(1).ToArray(), true);
         CaldetecBuilder.ClearStaticInformation();
+        LogManager.LogLevel = SeverityHelper.FromString(SettingsGetter.GetSetting("logLevel"));
         return Program.Main(args);
     }
 
