@@ -59,9 +59,6 @@ namespace PeltaRo.Frameworks
 				Name = "Return Value",
 				Index = 0
 			});
-			// Registered once, when the type is first used, so every synthetic routine's first
-			// call resolves to this same global source routine.
-			CaldetecBuilder.AddRoutine(ExternalSource, false);
 		}
 
 
@@ -118,6 +115,9 @@ namespace PeltaRo.Frameworks
 		private static void CreateOperations(SyntaxNode node, IMethodSymbol method,
 			Routine syntheticRoutine)
 		{
+			// The one global source routine is registered on every use, so it is back in the model
+			// after ClearStaticInformation; AddRoutine keeps the first copy.
+			CaldetecBuilder.AddRoutine(ExternalSource, false);
 			// Step one: call the external source and store its result in the "<User Input>" temp,
 			// which later feeds every tainted parameter.
 			var callOp = OperationFactory.CreateCallOperation(node, ExternalSource);
