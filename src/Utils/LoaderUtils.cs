@@ -284,11 +284,13 @@ public sealed class PropertiesUtil
             var fileSystem = Microsoft.AspNetCore.Razor.Language.RazorProjectFileSystem.Create(
                 Path.GetDirectoryName(cshtmlFilePath)!);
 
-            // Create the Razor project engine with minimal configuration
+            // Create the Razor project engine with minimal configuration: the view derives from
+            // the MVC view base, which declares the Write and WriteLiteral calls and the
+            // ExecuteAsync that the generated code overrides.
             var engine = Microsoft.AspNetCore.Razor.Language.RazorProjectEngine.Create(
                 Microsoft.AspNetCore.Razor.Language.RazorConfiguration.Default,
                 fileSystem,
-                builder => { });
+                builder => builder.SetBaseType("global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<dynamic>"));
 
             // Create source document from cshtml content
             var sourceDocument = Microsoft.AspNetCore.Razor.Language.RazorSourceDocument.Create(
