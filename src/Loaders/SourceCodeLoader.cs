@@ -194,7 +194,7 @@ public class SourceCodeLoader : ILoader
         // VB references come from _natureSelected, which is the C# nature whenever any C# file is
         // loaded.
         return CreateCompilation(syntaxTrees, GetDefaultReferences(_natureSelected), (name, trees, references) =>
-            VisualBasicCompilation.Create(name, trees, references, new VisualBasicCompilationOptions(OutputKind.DynamicallyLinkedLibrary, deterministic: true)));
+            VisualBasicCompilation.Create(name, trees, references, new VisualBasicCompilationOptions(OutputKind.DynamicallyLinkedLibrary, deterministic: true, globalImports: BuilderConstants.GlobalImports)));
     }
 
     private bool IsUnitTestFile(string filePath, string projectRoot)
