@@ -44,8 +44,9 @@ internal sealed class VdbSignatureUtil
     public static string GetNamespace(ISymbol symbol)
     {
         // The global namespace is skipped so top-level types get no leading "<global namespace>."
-        // prefix; otherwise the namespace always ends with a dot ready for concatenation.
-        var ns = symbol.ContainingNamespace != null && !symbol.ContainingNamespace.ToString().Equals("<global namespace>")
+        // (C#) or "Global." (VB) prefix; otherwise the namespace always ends with a dot ready for
+        // concatenation.
+        var ns = symbol.ContainingNamespace != null && !symbol.ContainingNamespace.IsGlobalNamespace
                 ? symbol.ContainingNamespace + "."
                 : string.Empty;
         return ns;
