@@ -87,6 +87,11 @@ public class CaldetecBuilder
 
     public static SemanticModel? GetSemanticModel() => CurrentBuilder?.GetSemanticModel();
 
+    /// <summary>
+    /// The language of the builder whose code is being visited, for GetNamedMethod lookups.
+    /// </summary>
+    public static LanguageType CurrentLanguageType => CurrentBuilder?.GetLanguageType() ?? LanguageType.CSharp;
+
     public static List<IOperation> GetLambdaBodyOperations(SyntaxNode body) =>
         GetLambdaBodyOperations(body, syntax => GetSemanticModel()?.GetOperation(syntax));
     

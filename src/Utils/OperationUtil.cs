@@ -1092,7 +1092,7 @@ namespace PeltaRo.Utils
             {
                 var parameters = new List<string>() { "System.String", "System.String" };
 
-                return CaldetecBuilder.GetNamedMethod("System.String", "Concat", parameters, LanguageType.CSharp);
+                return CaldetecBuilder.GetNamedMethod("System.String", "Concat", parameters, CaldetecBuilder.CurrentLanguageType);
             }
 
             /// <summary>

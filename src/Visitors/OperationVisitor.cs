@@ -396,7 +396,7 @@ public class OperationVisitor : OperationWalker
             helper.hasToExplicitlyDeclareAToStringCall(typeof(IPropertyReferenceOperation)))
         {
             IMethodSymbol? methodSymbol =
-                CaldetecBuilder.GetNamedMethod(Utils.TypeUtil.TranslateType(operation.Operand.Type.ToDisplayString()), "ToString", new List<string>(), LanguageType.CSharp);
+                CaldetecBuilder.GetNamedMethod(Utils.TypeUtil.TranslateType(operation.Operand.Type.ToDisplayString()), "ToString", new List<string>(), CaldetecBuilder.CurrentLanguageType);
             if (methodSymbol == null) { return; }
 
             CreateSimpleCall(methodSymbol, operation);
@@ -707,7 +707,7 @@ public class OperationVisitor : OperationWalker
         types.AddRange(operation.Indices.Select(i => TranslateType(i.Type.ToString())));
 
         var methodName = isGetter ? "GetValue" : "SetValue";
-        var method = CaldetecBuilder.GetNamedMethod("System.Array", methodName, types, LanguageType.CSharp);
+        var method = CaldetecBuilder.GetNamedMethod("System.Array", methodName, types, CaldetecBuilder.CurrentLanguageType);
         if (method == null) return;
 
         CreateSimpleCall(method, operation);
@@ -1522,7 +1522,7 @@ public class OperationVisitor : OperationWalker
         }
 
         List<string> types = new List<string>() { "System.String" };
-        var method = CaldetecBuilder.GetNamedMethod("System.Type", "GetType", types, LanguageType.CSharp);
+        var method = CaldetecBuilder.GetNamedMethod("System.Type", "GetType", types, CaldetecBuilder.CurrentLanguageType);
         if (method == null) { return; }
         CreateSimpleCall(method, operation);
 
@@ -1537,7 +1537,7 @@ public class OperationVisitor : OperationWalker
             types.Add("System.Int32");
         }
 
-        method = CaldetecBuilder.GetNamedMethod("System.Array", "CreateInstance", types, LanguageType.CSharp);
+        method = CaldetecBuilder.GetNamedMethod("System.Array", "CreateInstance", types, CaldetecBuilder.CurrentLanguageType);
         if (method == null) { return; }
         CreateSimpleCall(method, operation);
 
@@ -2364,7 +2364,7 @@ public class OperationVisitor : OperationWalker
     public override void VisitTypeOf(ITypeOfOperation? operation)
     {
         List<string> types = new List<string>() { "RuntimeTypeHandle" };
-        var method = CaldetecBuilder.GetNamedMethod("System.Type", "GetTypeFromHandle", types, LanguageType.CSharp);
+        var method = CaldetecBuilder.GetNamedMethod("System.Type", "GetTypeFromHandle", types, CaldetecBuilder.CurrentLanguageType);
         if (method == null) {
             LogManager.Instance.Log(new (Severity.Advisory, "Failed_to_find_System_Type_GetTypeFromHandle_method"));
             return;
