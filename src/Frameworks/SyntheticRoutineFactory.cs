@@ -73,7 +73,7 @@ namespace PeltaRo.Frameworks
 		/// <param name="syntax">syntax</param>
 		/// <returns>routine instance</returns>
 		public static Routine CreateRoutine(string classname, IMethodSymbol method,
-			MethodDeclarationSyntax syntax)
+			SyntaxNode syntax)
 		{
 			// The class name becomes a prefix, so actions with equal signatures in different
 			// controllers map to one synthetic name only if the handler passes the same class

@@ -30,13 +30,15 @@ namespace PeltaRo.Frameworks.Visitors.Mvc
 
 		public override void VisitMethodBlock(MethodBlockSyntax mds)
 		{
-			// Applies the same action filter as the C# visitor, but an accepted method produces no
-			// routine.
+			// Applies the same action filter as the C# visitor, and an accepted method becomes the
+			// same synthetic routine.
 			IMethodSymbol method = CaldetecBuilder.GetSemanticModel().GetDeclaredSymbol(mds);
 			if (method == null || !MvcControllerVisitor.ShouldVisitMethod(method, nonActionAttributeClass))
 			{
 				return;
 			}
+
+			CaldetecBuilder.AddRoutine(SyntheticRoutineFactory.CreateRoutine("AspDotNetMvcFramework", method, mds), false);
 		}
 	}
 }
