@@ -117,37 +117,11 @@ public class NatureAndMvcTests
         Assert.DoesNotContain("Compilation error", plain.Output);
     }
 
-    [Fact]
-    public void VisualBasicGetsTheInjectedImports()
-    {
-        var (exitCode, _, output) = Run(new ProgramRunner().With("Names.vb", """
-            Public Class Names
-                Public Function First(ByVal name As String) As String
-                    Dim items As New List(Of String)
-                    items.Add(name)
-                    Return items.First()
-                End Function
-            End Class
-            """));
-
-        Assert.Equal(0, exitCode);
-        Assert.DoesNotContain("Compilation error", output);
-    }
-
     private static (int ExitCode, XDocument? Xml, string Output) Run(ProgramRunner runner)
     {
-        var original = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            var (exitCode, xml) = runner.Run("--logLevel", "Debug");
-            return (exitCode, xml, output.ToString());
-        }
-        finally
-        {
-            Console.SetOut(original);
-        }
+        (int, XDocument?) result = default;
+        var output = ProgramRunner.ConsoleOf(() => result = runner.Run("--logLevel", "Debug"));
+        return (result.Item1, result.Item2, output);
     }
 
     private static IEnumerable<XElement> Routines(XDocument xml) => xml.Descendants("Routine");

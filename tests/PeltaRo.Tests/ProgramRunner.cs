@@ -32,6 +32,17 @@ internal sealed class ProgramRunner
         return Program.Main(args);
     }
 
+    /// <summary>What the run writes to the console.</summary>
+    public static string ConsoleOf(Action run)
+    {
+        var original = Console.Out;
+        var captured = new StringWriter();
+        Console.SetOut(captured);
+        try { run(); }
+        finally { Console.SetOut(original); }
+        return captured.ToString();
+    }
+
     /// <summary>Runs on the folder with plain XML and returns the exit code and the document.</summary>
     public (int ExitCode, XDocument? Xml) Run(params string[] settings)
     {
