@@ -153,9 +153,9 @@ internal class TieRegistry
     }
 
     /// <summary>
-    /// Must run after every routine is defined. Each recorded target with a routine is added once to
-    /// its call as a virtual routine reference and registered with RoutineReferenceRegistry; a target
-    /// without a routine is only logged.
+    /// Must run after every routine is defined, so the routine ids are final. Each recorded target
+    /// with a routine is added once to its call as a virtual routine reference; a target without a
+    /// routine is only logged.
     /// </summary>
     public void CompleteCallOperationData()
     {
@@ -173,9 +173,7 @@ internal class TieRegistry
             if (call.VirtualRoutineReferences.Any(reference => reference.ReferenceId == referenceId))
                 continue;
 
-            var virtualReference = new VirtualRoutineReference { ReferenceId = referenceId };
-            call.VirtualRoutineReferences.Add(virtualReference);
-            RoutineReferenceRegistry.Instance.AddVirtualRoutineReference(routine.VdbSignatureText, virtualReference);
+            call.VirtualRoutineReferences.Add(new VirtualRoutineReference { ReferenceId = referenceId });
         }
     }
 
