@@ -284,13 +284,19 @@ public sealed class PropertiesUtil
             var fileSystem = Microsoft.AspNetCore.Razor.Language.RazorProjectFileSystem.Create(
                 Path.GetDirectoryName(cshtmlFilePath)!);
 
+            // Each view's class is named after its folder and file (Views/Home/Index.cshtml:
+            // Home_Index), made a valid identifier, so that the views of one compilation differ.
+            var className = System.Text.RegularExpressions.Regex.Replace(
+                $"{Path.GetFileName(Path.GetDirectoryName(cshtmlFilePath))}_{Path.GetFileNameWithoutExtension(cshtmlFilePath)}", @"^(?=\d)|\W", "_");
+
             // Create the Razor project engine with minimal configuration: the view derives from
             // the MVC view base, which declares the Write and WriteLiteral calls and the
             // ExecuteAsync that the generated code overrides.
             var engine = Microsoft.AspNetCore.Razor.Language.RazorProjectEngine.Create(
                 Microsoft.AspNetCore.Razor.Language.RazorConfiguration.Default,
                 fileSystem,
-                builder => builder.SetBaseType("global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<dynamic>"));
+                builder => builder.SetBaseType("global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<dynamic>")
+                    .ConfigureClass((_, classNode) => classNode.ClassName = className));
 
             // Create source document from cshtml content
             var sourceDocument = Microsoft.AspNetCore.Razor.Language.RazorSourceDocument.Create(

@@ -80,21 +80,23 @@ public class LanguageTests
     }
 
     [Fact]
-    public void RazorViewIsAnalysedWithTheFolderCSharp()
+    public void EachRazorViewIsAnalysedWithTheFolderCSharpInARoutineOfItsOwn()
     {
         var xml = RunOk(new ProgramRunner()
             .With("Calc.cs", CsClass)
             .With("Views/Home/Index.cshtml", """
                 @{ var title = "Hello"; }
-                <h1>@title</h1>
-                """));
+                <h1>@title @Calc.Twice(1)</h1>
+                """)
+            .With("Views/Shop/Index.cshtml", "<p>@Calc.Add(1, 2)</p>"));
 
-        Assert.Equal(["Calc.cs", "Index.cshtml"], Files(xml).Order());
-        var calls = Calls(Routine(xml, "Razor.Template.ExecuteAsync")).ToList();
-        Assert.Contains(calls, c => c.Contains(".WriteLiteral(System.String)"));
-        Assert.Contains(calls, c => c.Contains(".Write(System.String)"));
-        Routine(xml, "Calc.Twice");
-        Routine(xml, "Calc.Add");
+        Assert.Equal(["Calc.cs", "Index.cshtml", "Index.cshtml"], Files(xml).Order());
+        var home = Calls(Routine(xml, "Razor.Home_Index.ExecuteAsync")).ToList();
+        Assert.Contains(home, c => c.Contains(".WriteLiteral(System.String)"));
+        Assert.Contains(home, c => c.Contains(".Write(System.String)"));
+        Assert.Contains("Calc.Twice(System.Int32):System.Int32", home);
+        Assert.DoesNotContain("Calc.Add(System.Int32;System.Int32):System.Int32", home);
+        Assert.Contains("Calc.Add(System.Int32;System.Int32):System.Int32", Calls(Routine(xml, "Razor.Shop_Index.ExecuteAsync")));
     }
 
     [Fact]
