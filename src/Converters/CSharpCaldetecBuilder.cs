@@ -400,6 +400,7 @@ public class CSharpCaldetecBuilder : CSharpSyntaxWalker, ICaldetecBuilder
         {
             LogManager.Instance.Log(new Message(Severity.Debug, "Skipped_routine_since_no_symbol",
                 new string[] { SyntaxUtil.SyntaxCutter(syntax) }));
+            return;
         }
 
         // For a partial method only the implementing part is expected to have a body, so the flag
