@@ -60,10 +60,10 @@ public class CSharpPropertyAccessorHandler
 
     private void HandleExplicitAccessor(ArrowExpressionClauseSyntax accessor)
     {
-        // An expression-bodied property such as "int X => 1" has only a getter, so the routine is
-        // built from the property's GetMethod. A parent that is not a property, or a missing
-        // getter, produces no routine.
-        if (accessor.Parent is not PropertyDeclarationSyntax parent || (_model.GetDeclaredSymbol(parent) as IPropertySymbol)?.GetMethod is not
+        // An expression-bodied property or indexer such as "int X => 1" has only a getter, so the
+        // routine is built from the property's GetMethod. Any other parent, or a missing getter,
+        // produces no routine.
+        if (accessor.Parent is not BasePropertyDeclarationSyntax parent || (_model.GetDeclaredSymbol(parent) as IPropertySymbol)?.GetMethod is not
             {
                 } symbol)
             return;
@@ -95,6 +95,8 @@ public class CSharpPropertyAccessorHandler
 
     private void HandleExplicitAccessors(IndexerDeclarationSyntax pds)
     {
+        if (pds.AccessorList == null && pds.ExpressionBody != null)
+            HandleExplicitAccessor(pds.ExpressionBody);
         foreach (AccessorDeclarationSyntax accessor in pds.AccessorList?.Accessors ??
                                                        Enumerable.Empty<AccessorDeclarationSyntax>())
         {
