@@ -198,10 +198,10 @@ public static class ArgumentFactory
             case OperationKind.FlowCaptureReference:
                 return CreateArgument(operation as IFlowCaptureReferenceOperation);
             case OperationKind.Literal:
-            case OperationKind.CaughtException:
-                // CaughtException shares the literal path. The "as" cast gives null for it, and
-                // the literal overload then dereferences that null operand.
                 return CreateArgument(operation as ILiteralOperation);
+            case OperationKind.CaughtException:
+                // A caught exception has no literal value, so it gives the placeholder argument.
+                return CreateErrorArgument();
             case OperationKind.Conversion:
                 // A conversion is transparent, so the argument for (long)x is the argument for x.
                 if (operation.ChildOperations.Count > 0)
@@ -950,9 +950,10 @@ public static class ArgumentFactory
 
     private static Argument? CreateConstantArgument(IArgumentOperation? operation)
     {
-        // Constants whose text parses as int become numeric values. Everything else, including
-        // text like "1.5", becomes a quoted string.
-        if (!int.TryParse(LiteralUtil.GetConstantValueString(operation!.Value), out _))
+        // Non-string, non-char constants whose text parses as int become numeric values. Everything
+        // else, including text like "1.5", becomes a quoted string.
+        if (operation!.Value.ConstantValue.Value is string or char ||
+            !int.TryParse(LiteralUtil.GetConstantValueString(operation.Value), out _))
         {
             return CreateConstantStringArgument(operation);
         }
