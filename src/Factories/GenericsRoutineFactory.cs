@@ -184,10 +184,12 @@ namespace PeltaRo.Factories
             }
             
             // The overridden method is registered first, so the base entry exists before the
-            // override. This recursive call changes the shared routine type.
+            // override. The shared routine type is restored after this recursive call.
             if (method.IsOverride && method.OverriddenMethod != null)
             {
+                RoutineType savedRoutineType = _currentRoutineType;
                 CreateRoutine(method.OverriddenMethod);
+                _currentRoutineType = savedRoutineType;
             }
             
             Routine routine = new Routine()
