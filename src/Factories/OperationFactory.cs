@@ -324,7 +324,7 @@ namespace PeltaRo.Factories
                 case CodeOperationKind.ExpressionStatement:
                     // An expression statement has no step of its own; the step comes from its
                     // first child, for example the assignment or call it wraps.
-                    op = CreateOperation(operation.ChildOperations.First());
+                    op = CreateOrInferOperation(operation.ChildOperations.First(), collector);
                     break;
                 case CodeOperationKind.PropertyReference:
                     // A promoted property is modelled as a load of its promoted field rather than
