@@ -222,8 +222,8 @@ namespace PeltaRo.Factories
         }
 
         /// <summary>
-        /// Local and anonymous functions count as static unless they need "this", unlike the
-        /// IsStatic check used in CreateParameterFormals.
+        /// Local and anonymous functions count as static unless they need "this"; the same
+        /// check is used in CreateParameterFormals.
         /// </summary>
         private static bool IsStaticMethod(IMethodSymbol method)
         {
@@ -311,7 +311,7 @@ namespace PeltaRo.Factories
             switch (symbol)
             {
                 case IMethodSymbol methodSymbol:
-                    isStatic = methodSymbol.IsStatic;
+                    isStatic = IsStaticMethod(methodSymbol);
                     parameters = methodSymbol.Parameters;
                     break;
                 case IPropertySymbol propertySymbol:
