@@ -126,7 +126,25 @@ internal sealed class VdbSignatureUtil
 
         // The search runs backwards from the open parenthesis so dots inside parameter types do
         // not count; for "N.C.M(int):void" the class is "N.C" and the method is "M".
-        var lastDotIndex = signature.LastIndexOf('.', openParenIndex);
+        var lastDotIndex = -1;
+        var depth = 0;
+        for (var i = openParenIndex - 1; i >= 0; i--)
+        {
+            if (signature[i] == '>')
+            {
+                depth++;
+            }
+            else if (signature[i] == '<')
+            {
+                depth--;
+            }
+            else if (signature[i] == '.' && depth == 0)
+            {
+                lastDotIndex = i;
+                break;
+            }
+        }
+
         if (lastDotIndex < 0)
         {
             return string.Empty;
