@@ -76,8 +76,8 @@ public static class ValuePropertiesFactory {
             OriginKind = ValuePropertiesOriginKind.High,
             StringKind = ValuePropertiesStringKind.Undefined,
             Data = new() {
-                MaxValue = 0,
-                MinValue = 1,
+                MaxValue = 1,
+                MinValue = 0,
                 PropertiesRangeKind = PropertiesRangeKind.Known,
                 RangeKind = RangeKind.Known
             },
