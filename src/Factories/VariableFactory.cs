@@ -39,15 +39,14 @@ public static class VariableFactory
         if (name != null)
             return name;
 
-        // Each temp branch returns the bare prefix, because the conditional binds looser than "+":
-        // "isTemp ? TEMP_PREFIX : (FIELD_PREFIX + Name)". So every temp symbol maps to the same
-        // name "temp-", whatever the symbol.
+        // Each temp branch prepends the temp prefix to the name it would have as a non-temp, so
+        // temps for different symbols get different names.
         return symbol.Kind switch
         {
-            SymbolKind.Field => isTempVariable ? TEMP_PREFIX : FIELD_PREFIX + symbol.Name,
-            SymbolKind.Property => isTempVariable ? TEMP_PREFIX : PROP_PREFIX + symbol.Name,
-            SymbolKind.Parameter => isTempVariable ? TEMP_PREFIX : "" + symbol.Name,
-            SymbolKind.Local => isTempVariable ? TEMP_PREFIX : "" + symbol.Name,
+            SymbolKind.Field => (isTempVariable ? TEMP_PREFIX : "") + FIELD_PREFIX + symbol.Name,
+            SymbolKind.Property => (isTempVariable ? TEMP_PREFIX : "") + PROP_PREFIX + symbol.Name,
+            SymbolKind.Parameter => (isTempVariable ? TEMP_PREFIX : "") + symbol.Name,
+            SymbolKind.Local => (isTempVariable ? TEMP_PREFIX : "") + symbol.Name,
             _ => symbol.Name
         };
     }
@@ -73,17 +72,17 @@ public static class VariableFactory
                 // literals share one record whenever reuse applies.
                 return objLiteral.ConstantValue.HasValue ? value : "unnamed";
             case OperationKind.LocalReference:
-                // As with the symbol overload, a temp reference yields only "temp-" with no local
-                // name appended, so all temp names collide unless a name is passed in.
-                return isTempVariable ? TEMP_PREFIX : "" + ((ILocalReferenceOperation)operation).Local.Name;
+                // As with the symbol overload, a temp reference yields "temp-" followed by the
+                // name it would have as a non-temp.
+                return (isTempVariable ? TEMP_PREFIX : "") + ((ILocalReferenceOperation)operation).Local.Name;
 
             case OperationKind.ParameterReference:
-                return isTempVariable ? TEMP_PREFIX : "" + ((IParameterReferenceOperation)operation).Parameter.Name;
+                return (isTempVariable ? TEMP_PREFIX : "") + ((IParameterReferenceOperation)operation).Parameter.Name;
 
             case OperationKind.FieldReference:
-                return isTempVariable ? TEMP_PREFIX : FIELD_PREFIX + ((IFieldReferenceOperation)operation).Field.Name;
+                return (isTempVariable ? TEMP_PREFIX : "") + FIELD_PREFIX + ((IFieldReferenceOperation)operation).Field.Name;
             case OperationKind.PropertyReference:
-                return isTempVariable ? TEMP_PREFIX : PROP_PREFIX + ((IPropertyReferenceOperation)operation).Property.Name;
+                return (isTempVariable ? TEMP_PREFIX : "") + PROP_PREFIX + ((IPropertyReferenceOperation)operation).Property.Name;
             case OperationKind.VariableDeclarator:
                 return ((IVariableDeclaratorOperation)operation).Symbol.Name;
             case OperationKind.DefaultValue:
