@@ -64,9 +64,12 @@ namespace PeltaRo.Loaders.Sln
             var version = new Version(0, 0);
             if (versionPart.StartsWith("Version=v", StringComparison.OrdinalIgnoreCase))
             {
-                // When parsing fails, TryParse sets version to null rather than leaving 0.0;
-                // Version.CompareTo treats null as smaller than any version.
-                Version.TryParse(versionPart.Substring("Version=v".Length), out version);
+                // When parsing fails, TryParse sets version to null, so it is reset to 0.0;
+                // CompareTo is then never called on a null version.
+                if (!Version.TryParse(versionPart.Substring("Version=v".Length), out version))
+                {
+                    version = new Version(0, 0);
+                }
             }
 
             return (family, version);
@@ -123,7 +126,7 @@ namespace PeltaRo.Loaders.Sln
             }
             else if (options is VisualBasicCompilationOptions vb)
             {
-                sb.Append($"{vb.OutputKind}-{vb.Platform}-{vb.OptimizationLevel}-{vb.GlobalImports}");
+                sb.Append($"{vb.OutputKind}-{vb.Platform}-{vb.OptimizationLevel}-{string.Join(",", vb.GlobalImports.Select(g => g.Name))}");
                 sb.Append($"-OptionStrict:{vb.OptionStrict}");
                 sb.Append($"-OptionInfer:{vb.OptionInfer}");
                 sb.Append($"-OptionExplicit:{vb.OptionExplicit}");
