@@ -9,7 +9,6 @@ using PeltaRo.Loaders.Sln;
 
 using static PeltaRo.Loaders.Sln.MSSlnBuilderTool;
 using static PeltaRo.Loaders.Sln.SlnDependencies;
-using LanguageVersion = Microsoft.CodeAnalysis.CSharp.LanguageVersion;
 
 namespace PeltaRo.Loaders;
 
@@ -133,7 +132,7 @@ public class SolutionLoader(string solutionPath) : ILoader
 
         if (project.ParseOptions is CSharpParseOptions parseOptions)
         {
-            updatedParseOptions = parseOptions.WithLanguageVersion(LanguageVersion.Default);
+            updatedParseOptions = parseOptions.WithLanguageVersion(Microsoft.CodeAnalysis.CSharp.LanguageVersion.Default);
         }
 
         return (updatedCompilationOptions, updatedParseOptions);
