@@ -74,16 +74,19 @@ public class CfgWrapper : IMethodContextInformation
 
     public List<SSATargetInfo> GetMethodParameterTargetInfo()
     {
-        // Walks up from the graph's syntax to the enclosing method or local function; lambdas and
-        // accessors are not matched.
+        // Walks up from the graph's syntax to the nearest method-like declaration: method, constructor,
+        // operator, accessor, local function or anonymous function.
         var rootSyntax = ControlFlowGraph.OriginalOperation.Syntax.AncestorsAndSelf()
-            .FirstOrDefault(node => node is MethodDeclarationSyntax || node is LocalFunctionStatementSyntax);
+            .FirstOrDefault(node => node is BaseMethodDeclarationSyntax || node is AccessorDeclarationSyntax
+                || node is LocalFunctionStatementSyntax || node is AnonymousFunctionExpressionSyntax);
 
         // An empty list is returned when no declaring method is found.
         if (rootSyntax == null)
             return new List<SSATargetInfo>();
 
-        var method = Model.GetDeclaredSymbol(rootSyntax) as IMethodSymbol;
+        var method = (rootSyntax is AnonymousFunctionExpressionSyntax
+            ? Model.GetSymbolInfo(rootSyntax).Symbol
+            : Model.GetDeclaredSymbol(rootSyntax)) as IMethodSymbol;
         if (method == null)
             return new List<SSATargetInfo>();
 
