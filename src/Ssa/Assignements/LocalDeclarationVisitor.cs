@@ -112,14 +112,14 @@ sealed class LocalDeclarationVisitor : OperationWalker {
     }
 
     /// <summary>
-    /// Unlike VisitVariableDeclarator, this adds every declarator without the retarget check, and
-    /// the base walk then visits those declarators again, so a non-retargeted declarator is listed
-    /// twice.
+    /// Like VisitVariableDeclarator, this adds every non-retargeted declarator, and the base walk
+    /// then visits those declarators again, so each one is listed twice.
     /// </summary>
     public override void VisitVariableDeclarationGroup(IVariableDeclarationGroupOperation operation) {
         foreach (var a in operation.Declarations) {
             foreach (IVariableDeclaratorOperation declarator in a.Declarators) {
-                _localDeclarations.Add(declarator);
+                if (!_retarget_helper.IsRetargeted(declarator))
+                    _localDeclarations.Add(declarator);
             }
         }
         
