@@ -36,7 +36,7 @@ namespace PeltaRo.SSA.InputGraph
 
             
             // Nodes other than the entry with no predecessors are unreachable and seed removal. A
-            // cycle cut off from the entry keeps inbound edges and is never removed.
+            // cycle cut off from the entry keeps inbound edges and is removed by the reachability pass below.
             var queue = new Queue<CfgNode>(inDegrees.Where(kvp => kvp.Value == 0 && kvp.Key != entryNode).Select(kvp => kvp.Key));
 
             var removed = new HashSet<CfgNode>(queue);
@@ -64,6 +64,13 @@ namespace PeltaRo.SSA.InputGraph
             }
 
             
+            var reachable = new HashSet<CfgNode> { entryNode };
+            var work = new Stack<CfgNode>(reachable);
+            while (work.Count > 0)
+                foreach (var succ in cfg.GetSuccessors(work.Pop()))
+                    if (reachable.Add(succ)) work.Push(succ);
+            removed.UnionWith(allNodes.Where(node => !reachable.Contains(node)));
+
             foreach (var node in allNodes)
             {
                 if (!removed.Contains(node))
