@@ -85,25 +85,42 @@ namespace PeltaRo.SSA.LengauerTarjan
         }
 
         /// <summary>
-        /// Recursive depth-first numbering; a long chain of blocks gives deep recursion. N starts
-        /// at 0 for the entry, so dfsIndex equals position in dfsNodes.
+        /// Depth-first numbering with an explicit stack, so long chains of blocks need no deep
+        /// recursion. N starts at 0 for the entry, so dfsIndex equals position in dfsNodes.
         /// </summary>
         private void DFS(CfgNode v, ref int N)
+        {
+            var stack = new Stack<(CfgNode node, IEnumerator<CfgNode> successors)>();
+            NumberNode(v, ref N);
+            stack.Push((v, _cfg.GetSuccessors(v).GetEnumerator()));
+
+            while (stack.Count > 0)
+            {
+                var (x, successors) = stack.Peek();
+                if (successors.MoveNext())
+                {
+                    var w = successors.Current;
+                    if (!dfsIndex.ContainsKey(w))
+                    {
+                        parent[w] = x;
+                        NumberNode(w, ref N);
+                        stack.Push((w, _cfg.GetSuccessors(w).GetEnumerator()));
+                    }
+                }
+                else
+                {
+                    stack.Pop();
+                }
+            }
+        }
+
+        private void NumberNode(CfgNode v, ref int N)
         {
             dfsIndex[v] = N++;
             dfsNodes.Add(v);
             label[v] = v;
             semi[v] = v;
             ancestor[v] = null;
-
-            foreach (var w in _cfg.GetSuccessors(v))
-            {
-                if (!dfsIndex.ContainsKey(w))
-                {
-                    parent[w] = v;
-                    DFS(w, ref N);
-                }
-            }
         }
 
         /// <summary>
@@ -154,16 +171,22 @@ namespace PeltaRo.SSA.LengauerTarjan
 
         private void Compress(CfgNode v)
         {
-            if (ancestor[v] != null && ancestor[ancestor[v]] != null)
+            var path = new Stack<CfgNode>();
+            for (var u = v; ancestor[u] != null && ancestor[ancestor[u]] != null; u = ancestor[u])
             {
-                Compress(ancestor[v]);
+                path.Push(u);
+            }
+
+            while (path.Count > 0)
+            {
+                var x = path.Pop();
 
                 // Path compression: label keeps the minimum-semidominator node seen on the path,
                 // and ancestor skips one level, flattening later lookups.
-                if (dfsIndex[semi[label[ancestor[v]]]] < dfsIndex[semi[label[v]]])
-                    label[v] = label[ancestor[v]];
+                if (dfsIndex[semi[label[ancestor[x]]]] < dfsIndex[semi[label[x]]])
+                    label[x] = label[ancestor[x]];
 
-                ancestor[v] = ancestor[ancestor[v]];
+                ancestor[x] = ancestor[ancestor[x]];
             }
         }
 
@@ -412,7 +435,7 @@ namespace PeltaRo.SSA.LengauerTarjan
                     {
                         // Local part: a CFG successor not immediately dominated by this node lies
                         // in its frontier.
-                        if (GetImmediateDominator(y) != currentNode)
+                        if (_predecessors[y].FirstOrDefault() != currentNode)
                         {
                             _dominanceFrontier[currentNode].Add(y);
                         }
@@ -424,7 +447,7 @@ namespace PeltaRo.SSA.LengauerTarjan
                     {
                         foreach (var y in _dominanceFrontier[z])
                         {
-                            if (GetImmediateDominator(y) != currentNode)
+                            if (_predecessors[y].FirstOrDefault() != currentNode)
                             {
                                 _dominanceFrontier[currentNode].Add(y);
                             }
