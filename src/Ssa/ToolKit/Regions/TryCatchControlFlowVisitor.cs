@@ -61,7 +61,13 @@ namespace PeltaRo.SSA.ToolKit.Regions
 					if (finallyStartOrdinal.HasValue)
 					{
 						TryToFinallyRegions.Add((tryLastOrdinal, finallyStartOrdinal.Value));
-						foreach (var catchOrdinal in catchStartOrdinals)
+						// With a finally, the catches sit in a TryAndCatch nested inside the try.
+						var nestedCatchStartOrdinals = tryRegion.NestedRegions
+							.Where(r => r.Kind == ControlFlowRegionKind.TryAndCatch)
+							.SelectMany(r => r.NestedRegions)
+							.Where(r => r.Kind == ControlFlowRegionKind.Catch)
+							.Select(c => c.FirstBlockOrdinal);
+						foreach (var catchOrdinal in catchStartOrdinals.Concat(nestedCatchStartOrdinals))
 						{
 							// A catch's first block is paired with the finally, so every catch
 							// path leads into the finally.
