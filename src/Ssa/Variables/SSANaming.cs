@@ -62,8 +62,9 @@ internal sealed class SSANaming
         if(_retarget_helper.IsRetargeted(operation)) { return Enumerable.Empty<SSATargetInfo>(); }
         var ssaTargetInfos = new List<SSATargetInfo>();
         var target = operation.Target;
-        // Resolution can give null, and AddSSATargetInfos reads Kind with no null check.
+        // Resolution can give null, which gives no target names.
         target = ToTargetResolver.GetOneToOneOrNull(target);
+        if (target == null) { return ssaTargetInfos; }
 
         DeConstructionVariableTool deConstructionVariableTool = new(this, _retarget_helper);
         AddSSATargetInfos(target, ref ssaTargetInfos, deConstructionVariableTool);
