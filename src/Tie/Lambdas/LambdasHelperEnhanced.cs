@@ -109,8 +109,11 @@ internal sealed partial class LambdasHelperEnhanced
         var targetSymbol = GetAssignmentTargetSymbol(assignment.Target);
         if (targetSymbol == null) return;
         
+        // An array element write keeps the lambdas the other elements already hold
+        var keepPrior = assignment.Target is IArrayElementReferenceOperation;
+        
         // Clear previous lambdas assigned to this target symbol
-        if (currentLambdas.TryGetValue(targetSymbol, out var lambdas))
+        if (!keepPrior && currentLambdas.TryGetValue(targetSymbol, out var lambdas))
         {
             // The set is emptied in place rather than replaced. Snapshots must therefore hold
             // their own copies, or a later assignment would rewrite an earlier snapshot.
@@ -120,7 +123,7 @@ internal sealed partial class LambdasHelperEnhanced
         // Case 1: Direct lambda assignment: x = () => { ... }
         if (assignment.Value is IAnonymousFunctionOperation directLambda)
         {
-            // Because the set was cleared above, the target now holds exactly this lambda.
+            // When the set was cleared above, the target now holds exactly this lambda.
             AddLambdaToTracking(targetSymbol, directLambda.Symbol, currentLambdas);
             return;
         }
@@ -135,7 +138,7 @@ internal sealed partial class LambdasHelperEnhanced
         }
         
         // Case 3: Assignment from local variable that contains lambdas
-        if (ProcessIndirectLambdaReference(assignment.Value, targetSymbol, currentLambdas, currentTypes))
+        if (ProcessIndirectLambdaReference(assignment.Value, targetSymbol, currentLambdas, currentTypes, keepPrior))
             return;
         
         // Case 4: Extract referenced variables and propagate lambda assignments
