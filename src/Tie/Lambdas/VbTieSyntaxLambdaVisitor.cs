@@ -1,5 +1,6 @@
 using PeltaRo.Visitors.Walks;
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.Operations;
 using Microsoft.CodeAnalysis.VisualBasic.Syntax;
 
 namespace PeltaRo.Tie.Lambdas;
@@ -117,7 +118,8 @@ internal sealed class VbTieSyntaxLambdaVisitor : VbExpressionSyntaxSurfaceVisito
 
     /// <summary>
     /// Only a symbol resolved unambiguously counts, so candidate-only results such as overload
-    /// failures are dropped.
+    /// failures are dropped. A name that calls its method without parentheses is a call, not a
+    /// method group.
     /// </summary>
     private void CollectMethodGroupIfValid(SyntaxNode methodReferenceSyntax)
     {
@@ -125,7 +127,7 @@ internal sealed class VbTieSyntaxLambdaVisitor : VbExpressionSyntaxSurfaceVisito
 
             // Use semantic model to verify this is indeed a method reference
         var semanticInfo = _semanticModel.GetSymbolInfo(methodReferenceSyntax);
-        if ( semanticInfo.Symbol is IMethodSymbol methodSymbol )
+        if ( semanticInfo.Symbol is IMethodSymbol methodSymbol && _semanticModel.GetOperation(methodReferenceSyntax) is not IInvocationOperation )
         {
             _collectedMethodGroups.Add(methodSymbol);
         }
