@@ -280,7 +280,7 @@ public class FieldUtil
         if (symbol is IParameterSymbol parameter)
         {
             // The ContainingSymbol of a parameter is always a method or lambda.
-            return parameter.ContainingSymbol is IMethodSymbol { IsStatic: true };
+            return IsStaticContainer(parameter.ContainingSymbol);
         }
 
         // Case 2: The symbol is a local variable.
@@ -288,10 +288,19 @@ public class FieldUtil
         if (symbol is ILocalSymbol local)
         {
             // A local's ContainingSymbol is the method where it's declared.
-            return local.ContainingSymbol is IMethodSymbol { IsStatic: true };
+            return IsStaticContainer(local.ContainingSymbol);
         }
 
         // For any other symbol type, we return false by default.
         return false;
+    }
+
+    private static bool IsStaticContainer(ISymbol? container)
+    {
+        while (container is IMethodSymbol { IsStatic: false, MethodKind: MethodKind.AnonymousFunction or MethodKind.LocalFunction } method)
+        {
+            container = method.ContainingSymbol;
+        }
+        return container is IMethodSymbol { IsStatic: true };
     }
 }
