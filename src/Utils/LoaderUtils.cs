@@ -162,25 +162,30 @@ public sealed class PropertiesUtil
         var getType = AccessorType.None;
         var setType = AccessorType.None;
 
-        // IsImplicitlyDeclared marks compiler-generated accessors. A missing accessor stays None
-        // rather than counting as auto-implemented.
+        // Compiler-generated accessors are implicitly declared (VB) or, in C#, have no body and a
+        // backing field. A missing accessor stays None rather than counting as auto-implemented.
         if (property.GetMethod != null)
         {
             // Check if getter is compiler-generated (auto-implemented)
-            getType = property.GetMethod.IsImplicitlyDeclared
+            getType = IsCompilerImplemented(property, property.GetMethod)
                 ? AccessorType.AutoImplemented
                 : AccessorType.Explicit;
         }
 
         if (property.SetMethod != null)
         {
-            setType = property.SetMethod.IsImplicitlyDeclared
+            setType = IsCompilerImplemented(property, property.SetMethod)
                 ? AccessorType.AutoImplemented
                 : AccessorType.Explicit;
         }
 
         return (getType, setType);
     }
+
+    private static bool IsCompilerImplemented(IPropertySymbol property, IMethodSymbol accessor) =>
+        accessor.IsImplicitlyDeclared ||
+        (accessor.DeclaringSyntaxReferences.Any(r => r.GetSyntax() is CSharpSyntax.AccessorDeclarationSyntax a && a.Body is null && a.ExpressionBody is null) &&
+         property.ContainingType.GetMembers().OfType<IFieldSymbol>().Any(f => SymbolEqualityComparer.Default.Equals(f.AssociatedSymbol, property)));
 
     /// <summary>
     /// This is true when at least one side is AutoImplemented. A tuple with one AutoImplemented
@@ -257,9 +262,9 @@ public sealed class PropertiesUtil
 
             // A property is auto-implemented if its get and set methods are compiler-generated
             bool getIsAuto = propertySymbol.GetMethod == null || 
-                             propertySymbol.GetMethod.IsImplicitlyDeclared;
+                             IsCompilerImplemented(propertySymbol, propertySymbol.GetMethod);
             bool setIsAuto = propertySymbol.SetMethod == null || 
-                             propertySymbol.SetMethod.IsImplicitlyDeclared;
+                             IsCompilerImplemented(propertySymbol, propertySymbol.SetMethod);
 
             return getIsAuto && setIsAuto;
         }
