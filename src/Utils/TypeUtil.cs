@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Operations;
@@ -40,15 +41,15 @@ namespace PeltaRo.Utils
                 isArray = true;
             }
 
-            // The argument text runs from the first '<' to the first '>', so nested generics are
-            // cut short; for "A<B<C>>" the argument list is "B<C" and the trailing ">" is dropped.
+            // The argument text runs from the first '<' to the '>' that closes it and is split only
+            // on commas outside nested brackets, so "A<B<C>>" keeps "B<C>" as one argument.
             if (theType.Contains("<") && theType.Contains(">"))
             {
                 var className = theType.Substring(0, theType.IndexOf("<"));
-                var parameter = theType.Substring(theType.IndexOf("<") + 1, theType.IndexOf(">") - theType.IndexOf("<") - 1);
+                var parameter = theType.Substring(theType.IndexOf("<") + 1, IndexOfClosingBracket(theType) - theType.IndexOf("<") - 1);
                 // Each argument is trimmed and translated recursively, then joined with "," and no
                 // space.
-                var parameters = parameter.Split(',').Select(arg => TranslateType(arg.Trim()));
+                var parameters = SplitTopLevel(parameter).Select(arg => TranslateType(arg.Trim()));
                 theType = className + "<" + string.Join(",", parameters) + ">";
             }
 
@@ -74,6 +75,48 @@ namespace PeltaRo.Utils
             }
 
             return theType;
+        }
+
+        private static int IndexOfClosingBracket(string text)
+        {
+            var depth = 0;
+            for (var i = text.IndexOf('<'); i < text.Length; i++)
+            {
+                if (text[i] == '<')
+                {
+                    depth++;
+                }
+                else if (text[i] == '>' && --depth == 0)
+                {
+                    return i;
+                }
+            }
+
+            return text.LastIndexOf('>');
+        }
+
+        private static IEnumerable<string> SplitTopLevel(string text)
+        {
+            var depth = 0;
+            var start = 0;
+            for (var i = 0; i < text.Length; i++)
+            {
+                if (text[i] == '<')
+                {
+                    depth++;
+                }
+                else if (text[i] == '>')
+                {
+                    depth--;
+                }
+                else if (text[i] == ',' && depth == 0)
+                {
+                    yield return text.Substring(start, i - start);
+                    start = i + 1;
+                }
+            }
+
+            yield return text.Substring(start);
         }
 
         public static string Bool => "System.Boolean";
