@@ -134,7 +134,9 @@ namespace PeltaRo.Visitors
             {
                 // The receiver argument uses the backing-field name as its description but points
                 // at the this formal's value reference.
-                fieldStoreOperation.AddArgument(CreateArgument(GettingBackingVariableName(), thisFormal!.ValueReference.Id.ToString()!));
+                var thisArg = CreateArgument(GettingBackingVariableName(), thisFormal!.ValueReference.Id.ToString()!);
+                fieldStoreOperation.AddArgument(thisArg);
+                thisFormal.AddArgumentReference(thisArg.Id);
                 var valueArg = CreateArgument(ValueFormal, valueFormal!.ValueReference.Id.ToString()!);
                 fieldStoreOperation.AddArgument(valueArg);
                 valueFormal.AddArgumentReference(valueArg.Id);
