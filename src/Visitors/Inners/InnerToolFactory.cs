@@ -166,7 +166,7 @@ namespace PeltaRo.Visitors.Inners
                         return IsRetargeted(propRef.Instance);
 
                     case IInvocationOperation methodInvocation:
-                        return methodInvocation.Arguments.Any(arg => IsRetargeted(arg));
+                        return IsRetargeted(methodInvocation.Instance) || methodInvocation.Arguments.Any(arg => IsRetargeted(arg));
 
                     case ISimpleAssignmentOperation assignmentOperation:
                         var target = assignmentOperation.Target;
@@ -289,6 +289,8 @@ namespace PeltaRo.Visitors.Inners
                         }
                         break;
                     case IInvocationOperation methodInvocation:
+                        if (methodInvocation.Instance is not null && IsRetargeted(methodInvocation.Instance))
+                            PromoteCapturedOperations(methodInvocation.Instance);
                         // Check method arguments
                         foreach (var arg in methodInvocation.Arguments.Where(arg => IsRetargeted(arg)))
                         {
