@@ -2684,6 +2684,8 @@ public class OperationVisitor : OperationWalker
         var syntaxValue = operation.Syntax.ToString();
         LogManager.Instance.Log(new Message(Severity.Debug, "Visiting_flow_capture", $"ID={id} " + $"SyntaxType={syntaxName} " + $"SyntaxValue={syntaxValue}"));
 
+        Operation operationBeforeCapture = CurrentOperation;
+        CurrentOperation = null;
         foreach (var child in operation.ChildOperations)
         {
             Visit(child);
@@ -2708,6 +2710,7 @@ public class OperationVisitor : OperationWalker
                     flowCaptureMap.Add(operation.Id, referenceFlowCaptureOperation, operation.Syntax);
                 }
             }
+            CurrentOperation = operationBeforeCapture;
         }
     }
 
