@@ -173,15 +173,16 @@ public class PropertyVisitor : AbstractVisitor
             }
 
             var parameterFormals = RoutineFactory.CreateParameterFormals(Symbol);
+            var valueIndex = Symbol.IsStatic ? 1 : 2;
             foreach (var formal in parameterFormals)
             {
                 Setter.AddFormal(formal);
+                valueIndex = Math.Max(valueIndex, formal.Index + 1);
             }
 
-            // With this, the value formal's index comes right after this (1) when there is one, so
-            // instance setters use 2 and static setters use 1; index parameters are added before
-            // it via CreateParameterFormals.
-            var valueFormal = CreateNamedFormal(ValueFormal, Symbol.IsStatic ? 1 : 2);
+            // The value formal's index comes after this (1) when there is one, and after any index
+            // parameters added before it via CreateParameterFormals.
+            var valueFormal = CreateNamedFormal(ValueFormal, valueIndex);
             var hasExplicitSetMethod = Symbol.SetMethod != null;
 
             // If a parameter formal already uses the name "value", the value formal is not added,
