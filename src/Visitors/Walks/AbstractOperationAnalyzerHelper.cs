@@ -287,11 +287,11 @@ namespace PeltaRo.Visitors.Walks
     abstract class OperationInScopeTracker : OperationVisitor_WalkBehavior
     {
         /// <summary>
-        /// Reads _iOperationInScope, a list separate from IOperationInScope, which Visit fills.
+        /// Reads IOperationInScope, which Visit fills.
         /// </summary>
         protected bool IsInScope(IOperation operation)
         {
-            return _iOperationInScope.Contains(operation);
+            return IOperationInScope.Contains(operation);
         }
 
         protected List<IOperation> _iOperationInScope = new List<IOperation>();
