@@ -88,4 +88,51 @@ public class AnalysisRulesTests
         var invoke = CallTo(Routine(xml!, "Demo.Nesting.Collect"), "System.Func<System.String,System.String>.Invoke(System.String):System.String");
         Assert.Equal(["Demo.Nesting.anonymous@13:41(System.String):System.String"], VirtualTargets(xml!, invoke));
     }
+
+    [Fact]
+    public void PropertiesAndIndexersGetWellFormedAccessorRoutines()
+    {
+        var (exitCode, xml) = new ProgramRunner().With("P.cs", """
+            using System.Collections.Generic;
+            namespace Demo
+            {
+                public class Outer<T> { public class Inner<U> { public int Depth { get; set; } } }
+                public class Table
+                {
+                    public Dictionary<string, List<int>> Rows { get; set; }
+                    public int this[int i] => i * 2;
+                    public void Put(List<int> list) { list[0] = 5; }
+                }
+            }
+            """).Run();
+
+        Assert.Equal(0, exitCode);
+        Assert.Equal("System.Collections.Generic.Dictionary<System.String,System.Collections.Generic.List<System.Int32>>",
+            (string)Routine(xml!, "Demo.Table.get_Rows").Attribute("return_type")!);
+        Assert.Contains(Routine(xml!, "Demo.Table.get_Item").Descendants("Formal"), f => (string?)f.Attribute("formal_name") == "i");
+        // The setter's value comes after this (1) and the index (2).
+        var setter = Routine(xml!, "System.Collections.Generic.List<System.Int32>.set_Item");
+        Assert.Equal(["this_formal_id_for_routine:1", "index:2", "value:3"],
+            setter.Descendants("Formal").Select(f => $"{f.Attribute("formal_name")!.Value}:{f.Attribute("index")!.Value}"));
+    }
+
+    [Fact]
+    public void DigitTextAndDigitCharConstantsStayTextArguments()
+    {
+        var (_, xml) = new ProgramRunner().With("K.cs", """
+            namespace Demo
+            {
+                public class Codes
+                {
+                    public void Send() { Log('5', "123"); }
+                    public void Log(char c, string s) { }
+                }
+            }
+            """).Run();
+
+        var call = Routine(xml!, "Demo.Codes.Send").Descendants("Operation").Single(o => o.Descendants("CallOperationData").Any());
+        var descriptions = call.Descendants("Argument").Select(a => (string)a.Attribute("description")!).ToList();
+        Assert.Contains("(System.String)\"5\"", descriptions);
+        Assert.Contains("(System.String)\"123\"", descriptions);
+    }
 }
