@@ -364,7 +364,7 @@ public class CSharpCaldetecBuilder : CSharpSyntaxWalker, ICaldetecBuilder
 
         foreach (var variable in fds.Declaration.Variables)
         {
-            var symbol = _model.GetDeclaredSymbol(variable) as ISymbol;
+            var symbol = _model.GetDeclaredSymbol(variable);
             var fieldName = NamingUtil.Fields.GetQualifiedSymbolName(symbol);
             CaldetecBuilder.GetOrCreateField(symbol, fieldName);
         }

@@ -242,7 +242,7 @@ namespace PeltaRo.Factories
                         else if(assignmentTarget is IArrayElementReferenceOperation arrayELmnt)
                         {
                             if (arrayELmnt.ArrayReference is IFieldReferenceOperation fieldReferenceOperation_)
-                                op.AddFieldReference(new FieldReference() { ReferenceId = CaldetecBuilder.GetField((ISymbol)fieldReferenceOperation_.Field).Id.ToString() });
+                                op.AddFieldReference(new FieldReference() { ReferenceId = CaldetecBuilder.GetField(fieldReferenceOperation_.Field).Id.ToString() });
                             else
                                 throw new Exception(MessageProvider.GetInstance().getFromId("Array_reference_is_not_a_field_reference"));
                         }

@@ -68,7 +68,7 @@ namespace PeltaRo.Visitors
         {
             // The field is keyed by the property symbol and its display string, so repeated visits
             // are intended to reuse the same field.
-            Field = CaldetecBuilder.GetOrCreateField(Symbol, ((ISymbol)Symbol).ToDisplayString());
+            Field = CaldetecBuilder.GetOrCreateField(Symbol, Symbol.ToDisplayString());
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace PeltaRo.Visitors
         /// </summary>
         private string GettingBackingVariableName()
         {
-            return "this-><" + ((ISymbol)Symbol).Name + ">k__BackingField";
+            return "this-><" + Symbol.Name + ">k__BackingField";
         }
 
         /// <summary>
