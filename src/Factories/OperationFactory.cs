@@ -69,11 +69,11 @@ namespace PeltaRo.Factories
 
         public static OperationInfo ExtractOperationInfo(IOperation operation)
         {
-            var tmp = operation.Syntax.GetLocation().GetMappedLineSpan().StartLinePosition;
+            var start = operation.Syntax.GetLocation().GetMappedLineSpan().StartLinePosition;
             
             var operationInfo = new OperationInfo();
-            operationInfo.ColumnNumber = tmp.Character + 1;
-            operationInfo.LineNumber = tmp.Line + 1;
+            operationInfo.ColumnNumber = start.Character + 1;
+            operationInfo.LineNumber = start.Line + 1;
             operationInfo.IsTraced = true;
             operationInfo.FileName = GetFileNamePatchedAsRequired(operation.Syntax);
             return operationInfo;
@@ -331,10 +331,10 @@ namespace PeltaRo.Factories
                     // a getter call; otherwise it falls through to the getter call below.
                     if (FieldFacade.IsVariablePromoted(operation))
                     {
-                        var log = operation as IPropertyReferenceOperation;
-                        if(log is not null)
+                        var propertyReference = operation as IPropertyReferenceOperation;
+                        if(propertyReference is not null)
                         {
-                            op = CreateOperationFromPromotedField(operation, OperationKind.FieldLoad, log.Property);
+                            op = CreateOperationFromPromotedField(operation, OperationKind.FieldLoad, propertyReference.Property);
                             break;
                         }
                     }
