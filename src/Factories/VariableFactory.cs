@@ -148,8 +148,7 @@ public static class VariableFactory
     /// </summary>
     public static Variable GetNewErrorVariable()
     {
-        Variable newVar = new Variable();
-        Variable v = newVar;
+        Variable v = new Variable();
         // The pre-increment starts numbering at 1, giving "InvalidVariableForErrorHandling_1",
         // then "_2". Each call adds a new record and never looks up an existing one.
         v.Name = $"{ERROR_VARIABLE_NAME}_{++_errorVariableCount}";
