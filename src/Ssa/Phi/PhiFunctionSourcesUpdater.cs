@@ -159,7 +159,7 @@ namespace PeltaRo.SSA.Phi
 				nodeScopes[rootNode].Add(new VariableScope
 				{
 					Variable = paramName,
-					Version = 0,
+					Version = PhiFunction.SPECIFIC_VERSION_FOR_FORMAL,
 					DefiningNode = rootNode
 				});
 			}
