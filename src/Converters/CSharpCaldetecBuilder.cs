@@ -364,7 +364,7 @@ public class CSharpCaldetecBuilder : CSharpSyntaxWalker, ICaldetecBuilder
 
         foreach (var variable in fds.Declaration.Variables)
         {
-            var symbol = _model.GetDeclaredSymbol(variable) as ISymbol;
+            var symbol = _model.GetDeclaredSymbol(variable);
             var fieldName = NamingUtil.Fields.GetQualifiedSymbolName(symbol);
             CaldetecBuilder.GetOrCreateField(symbol, fieldName);
         }
@@ -400,6 +400,7 @@ public class CSharpCaldetecBuilder : CSharpSyntaxWalker, ICaldetecBuilder
         {
             LogManager.Instance.Log(new Message(Severity.Debug, "Skipped_routine_since_no_symbol",
                 new string[] { SyntaxUtil.SyntaxCutter(syntax) }));
+            return;
         }
 
         // For a partial method only the implementing part is expected to have a body, so the flag

@@ -69,11 +69,11 @@ namespace PeltaRo.Factories
 
         public static OperationInfo ExtractOperationInfo(IOperation operation)
         {
-            var tmp = operation.Syntax.GetLocation().GetMappedLineSpan().StartLinePosition;
+            var start = operation.Syntax.GetLocation().GetMappedLineSpan().StartLinePosition;
             
             var operationInfo = new OperationInfo();
-            operationInfo.ColumnNumber = tmp.Character + 1;
-            operationInfo.LineNumber = tmp.Line + 1;
+            operationInfo.ColumnNumber = start.Character + 1;
+            operationInfo.LineNumber = start.Line + 1;
             operationInfo.IsTraced = true;
             operationInfo.FileName = GetFileNamePatchedAsRequired(operation.Syntax);
             return operationInfo;
@@ -242,7 +242,7 @@ namespace PeltaRo.Factories
                         else if(assignmentTarget is IArrayElementReferenceOperation arrayELmnt)
                         {
                             if (arrayELmnt.ArrayReference is IFieldReferenceOperation fieldReferenceOperation_)
-                                op.AddFieldReference(new FieldReference() { ReferenceId = CaldetecBuilder.GetField((ISymbol)fieldReferenceOperation_.Field).Id.ToString() });
+                                op.AddFieldReference(new FieldReference() { ReferenceId = CaldetecBuilder.GetField(fieldReferenceOperation_.Field).Id.ToString() });
                             else
                                 throw new Exception(MessageProvider.GetInstance().getFromId("Array_reference_is_not_a_field_reference"));
                         }
@@ -324,17 +324,17 @@ namespace PeltaRo.Factories
                 case CodeOperationKind.ExpressionStatement:
                     // An expression statement has no step of its own; the step comes from its
                     // first child, for example the assignment or call it wraps.
-                    op = CreateOperation(operation.ChildOperations.First());
+                    op = CreateOrInferOperation(operation.ChildOperations.First(), collector);
                     break;
                 case CodeOperationKind.PropertyReference:
                     // A promoted property is modelled as a load of its promoted field rather than
                     // a getter call; otherwise it falls through to the getter call below.
                     if (FieldFacade.IsVariablePromoted(operation))
                     {
-                        var log = operation as IPropertyReferenceOperation;
-                        if(log is not null)
+                        var propertyReference = operation as IPropertyReferenceOperation;
+                        if(propertyReference is not null)
                         {
-                            op = CreateOperationFromPromotedField(operation, OperationKind.FieldLoad, log.Property);
+                            op = CreateOperationFromPromotedField(operation, OperationKind.FieldLoad, propertyReference.Property);
                             break;
                         }
                     }

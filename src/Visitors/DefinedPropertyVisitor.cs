@@ -68,7 +68,7 @@ namespace PeltaRo.Visitors
         {
             // The field is keyed by the property symbol and its display string, so repeated visits
             // are intended to reuse the same field.
-            Field = CaldetecBuilder.GetOrCreateField(Symbol, ((ISymbol)Symbol).ToDisplayString());
+            Field = CaldetecBuilder.GetOrCreateField(Symbol, Symbol.ToDisplayString());
         }
 
         /// <summary>
@@ -134,7 +134,9 @@ namespace PeltaRo.Visitors
             {
                 // The receiver argument uses the backing-field name as its description but points
                 // at the this formal's value reference.
-                fieldStoreOperation.AddArgument(CreateArgument(GettingBackingVariableName(), thisFormal!.ValueReference.Id.ToString()!));
+                var thisArg = CreateArgument(GettingBackingVariableName(), thisFormal!.ValueReference.Id.ToString()!);
+                fieldStoreOperation.AddArgument(thisArg);
+                thisFormal.AddArgumentReference(thisArg.Id);
                 var valueArg = CreateArgument(ValueFormal, valueFormal!.ValueReference.Id.ToString()!);
                 fieldStoreOperation.AddArgument(valueArg);
                 valueFormal.AddArgumentReference(valueArg.Id);
@@ -151,7 +153,7 @@ namespace PeltaRo.Visitors
         /// </summary>
         private string GettingBackingVariableName()
         {
-            return "this-><" + ((ISymbol)Symbol).Name + ">k__BackingField";
+            return "this-><" + Symbol.Name + ">k__BackingField";
         }
 
         /// <summary>
