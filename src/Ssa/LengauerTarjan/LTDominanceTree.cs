@@ -435,7 +435,7 @@ namespace PeltaRo.SSA.LengauerTarjan
                     {
                         // Local part: a CFG successor not immediately dominated by this node lies
                         // in its frontier.
-                        if (_predecessors[y].FirstOrDefault() != currentNode)
+                        if (y.ImmediateDominator != currentNode)
                         {
                             _dominanceFrontier[currentNode].Add(y);
                         }
@@ -447,7 +447,7 @@ namespace PeltaRo.SSA.LengauerTarjan
                     {
                         foreach (var y in _dominanceFrontier[z])
                         {
-                            if (_predecessors[y].FirstOrDefault() != currentNode)
+                            if (y.ImmediateDominator != currentNode)
                             {
                                 _dominanceFrontier[currentNode].Add(y);
                             }
