@@ -294,8 +294,6 @@ namespace PeltaRo.Visitors.Walks
             return IOperationInScope.Contains(operation);
         }
 
-        protected List<IOperation> _iOperationInScope = new List<IOperation>();
-
         protected List<IOperation> IOperationInScope { get; set; } = new List<IOperation>();
 
         protected Stack<bool> skipStack = new Stack<bool>();
