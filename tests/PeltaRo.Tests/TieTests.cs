@@ -37,6 +37,16 @@ public class TieTests
                     }
                     public int UseApply() { return Apply(x => x + 1, 2); }
                     public int Apply(Func<int, int> f, int v) { int r = f(v); return r; }
+                    public static Func<int> Other() { return null; }
+                    public static void Use(Func<int> g) { }
+                    public int Reassign()
+                    {
+                        Func<int> f = () => 1;
+                        f = () => 2;
+                        Use(f = Other());
+                        int r = f();
+                        return r;
+                    }
                 }
             }
             """).Run();
@@ -48,5 +58,9 @@ public class TieTests
 
         var invoke = CallTo(Routine(xml!, "Demo.Runner.Apply"), "System.Func<System.Int32,System.Int32>.Invoke(System.Int32):System.Int32");
         Assert.Equal(["Demo.Runner.anonymous@15:45(System.Int32):System.Int32"], VirtualTargets(xml!, invoke));
+
+        // f is reassigned inside a call's argument, so neither of its lambdas is still held
+        var reassigned = CallTo(Routine(xml!, "Demo.Runner.Reassign"), "System.Func<System.Int32>.Invoke():System.Int32");
+        Assert.Equal(["System.Func<System.Int32>.Invoke():System.Int32"], VirtualTargets(xml!, reassigned));
     }
 }

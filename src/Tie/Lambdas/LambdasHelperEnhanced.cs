@@ -46,8 +46,8 @@ internal sealed partial class LambdasHelperEnhanced
         Dictionary<ISymbol, HashSet<IMethodSymbol>> currentLambdas,
         Dictionary<ISymbol, HashSet<ITypeSymbol>> currentTypes)
     {
-        // Only the default branch descends into child operations; an operation matched by any case
-        // above is not scanned further, so an assignment nested inside an invocation argument or a
+        // Only the default branch and invocations descend into child operations; an operation
+        // matched by any other case is not scanned further, so an assignment nested inside a
         // conditional is not reached through it.
         switch (operation)
         {
@@ -266,6 +266,8 @@ internal sealed partial class LambdasHelperEnhanced
                 }
             }
         }
+        // Assignments and calls nested in the receiver or the arguments are tracked too
+        DiscoverLambdasInChildOperations(invocation, currentLambdas, currentTypes);
     }
     
     /// <summary>
