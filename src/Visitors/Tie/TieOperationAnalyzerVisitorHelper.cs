@@ -34,11 +34,10 @@ namespace PeltaRo.Visitors.Tie
         public override void Visit(IOperation operation)
         {
             // Skipped operations are still passed to the base walker so their children are
-            // reached; only their own type and scope entry are left out.
+            // reached; only their own type is left out here, and their scope entry by the base.
             if (!IsSkipped && operation != null)
             {
                 CollectType(operation);
-                IOperationInScope.Add(operation);
             }
             base.Visit(operation);
         }
