@@ -65,9 +65,10 @@ public static class VariableFactory
         {
             case OperationKind.Literal:
                 ILiteralOperation objLiteral = (ILiteralOperation)operation;
-                // A literal whose constant is null (for example the literal null) is named with
-                // LiteralUtil.NullStringValue instead of calling ToString on null.
-                string value = objLiteral.ConstantValue.HasValue && objLiteral.ConstantValue.Value != null ? objLiteral.ConstantValue.Value.ToString() : LiteralUtil.NullStringValue;
+                // A literal is named by its source text, so "x" never takes the name of a local x
+                // and 5, '5' and "5" get different names. A literal whose constant is null (for
+                // example the literal null) is named with LiteralUtil.NullStringValue.
+                string value = objLiteral.ConstantValue.HasValue && objLiteral.ConstantValue.Value != null ? objLiteral.Syntax.ToString() : LiteralUtil.NullStringValue;
                 // A literal with no constant value gets the fixed name "unnamed", so all such
                 // literals share one record whenever reuse applies.
                 return objLiteral.ConstantValue.HasValue ? value : "unnamed";
